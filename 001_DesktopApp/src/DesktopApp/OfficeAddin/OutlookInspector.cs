@@ -1,0 +1,203 @@
+using DesktopApp.Common.Utils;
+using DesktopApp.OfficeAddin.Helpers;
+using NetOffice.OutlookApi;
+using NetOffice.WordApi;
+using NLog;
+using System;
+using System.Drawing;
+
+namespace DesktopApp.OfficeAddin {
+    /// <summary>
+    /// Wraps a separate Outlook compose window (Inspector) that uses Word as its editor.
+    /// </summary>
+    public class OutlookInspector : IOfficeWindow {
+        #region Private Properties
+        private readonly NetOffice.OutlookApi.Inspector inspector;
+        /// <summary>
+        /// Static and shared by every inspector, so Word window events are hooked only once per
+        /// Word application. The first inspector's handlers receive events for all of them.
+        /// </summary>
+        private static NetOffice.WordApi.Application word;
+        private readonly NetOffice.OutlookApi.MailItem mailItem;
+
+        private readonly IDocumentEventsHandler documentEventsHandlerProcessor;
+
+        private NLog.ILogger Logger => LogManager.GetCurrentClassLogger();
+        #endregion Private Properties
+
+        #region IOfficeWindow implementation
+
+        public string Caption => inspector.Caption;
+
+        public object COMObject => inspector;
+
+        public OfficeDocument Document { get; }
+
+        private NetOffice.WordApi.Document WordDocument {
+            get {
+                try {
+                    // Null unless the item is WordMail and the editor type is Word. COM errors are
+                    // logged and also give null.
+                    return !((NetOffice.OutlookApi._Inspector)inspector).IsWordMail() ? (NetOffice.WordApi.Document)null :
+                    ((NetOffice.OutlookApi._Inspector)inspector).EditorType != NetOffice.OutlookApi.Enums.OlEditorType.olEditorWord ? (NetOffice.WordApi.Document)null : ((NetOffice.OutlookApi._Inspector)inspector).WordEditor as NetOffice.WordApi.Document;
+                } catch (Exception exc) {
+                    Logger.Error("Couldn't get WordDocument", exc);
+                    return null;
+                }
+            }
+        }
+
+        public long WMSenderId { get; set; }
+
+        public PointF Dpi { get; }
+
+        public DocumentEndSearchType DocumentEndSearchType => mailItem == null ? DocumentEndSearchType.All : mailItem.BodyFormat.ToDocumentEndSearchType();
+
+        /// <summary>
+        /// Inspector geometry is used as Outlook reports it, with no DPI conversion, unlike
+        /// WordWindow.
+        /// </summary>
+        public int Height => ((NetOffice.OutlookApi._Inspector)inspector).Height;
+
+        public IntPtr Hwnd {
+            get {
+                var handle = WinApiStatics.FindWindowW("rctrl_renwnd32\0", Caption);
+                if (handle == IntPtr.Zero)
+                    Logger.Error("Failed to find parent window \"" + Caption + "\" for Outlook");
+                return handle;
+            }
+        }
+
+        public int Id => inspector.UnderlyingObject.GetHashCode();
+
+        public bool IsActiveWindowAvailable => false;
+
+        public bool IsOutlookInline => false;
+
+        public int Left => ((NetOffice.OutlookApi._Inspector)inspector).Left;
+
+        public IntPtr TextAreaHwnd {
+            get {
+                // Direct children only, so this differs from the recursive search used for inline
+                // replies.
+                var handle = WinApiStatics.FindChildWindowByClassName(Hwnd, "_WwG", false);
+                if (handle == IntPtr.Zero)
+                    Logger.Error("Failed to find parent window for Outlook");
+                return handle;
+            }
+
+        }
+
+        public int Top => ((NetOffice.OutlookApi._Inspector)inspector).Top;
+
+        public int Width => inspector.Width;
+
+        #endregion IOfficeWindow implementation
+
+        #region Constructors
+
+        public OutlookInspector(_Inspector inspector, PointF dpi, IDocumentEventsHandler documentEventsHandlerProcessor, Action<IOfficeWindow> addToCache) {
+            Dpi = dpi;
+            this.inspector = new NetOffice.OutlookApi.Inspector(inspector);
+            this.documentEventsHandlerProcessor = documentEventsHandlerProcessor;
+
+            // The Word document is fetched again on each access. Below, it is read both here and
+            // for the Application.
+            Document = new OfficeDocument(WordDocument);
+            addToCache(this);
+
+            // Throws when WordDocument is null, because the cast yields null and then Application
+            // is dereferenced.
+            var wordNew = ((NetOffice.WordApi._Document)WordDocument).Application;
+            if (wordNew != word) {
+                word = wordNew;
+                // Only on a change of Word application. The handlers stay bound to the inspector
+                // that first saw it.
+                word.WindowSelectionChangeEvent += word_WindowSelectionChangeEvent;
+                word.WindowBeforeRightClickEvent += word_WindowBeforeRightClickEvent;
+            }
+
+            mailItem = inspector.CurrentItem as MailItem;
+            if (mailItem != null) {
+                mailItem.WriteEvent += mailItem_WriteEvent;
+                mailItem.SendEvent += mailItem_SendEvent;
+                mailItem.CloseEvent += mailItem_CloseEvent;
+                mailItem.BeforeAutoSaveEvent += mailItem_BeforeAutoSaveEvent;
+            }
+
+            NetOffice.WordApi.Document doc = WordDocument;
+            if (doc != null) { documentEventsHandlerProcessor.WordDocumentOpen(doc); }
+        }
+
+        #endregion Constructors
+
+        #region Public Methods
+
+        /// <summary>
+        /// Removes the shared Word handlers, even though other inspectors may rely on them, and
+        /// leaves the static field set. A later inspector on the same Word therefore will not
+        /// subscribe again.
+        /// </summary>
+        public void Dispose() {
+            word.WindowSelectionChangeEvent -= word_WindowSelectionChangeEvent;
+            word.WindowBeforeRightClickEvent -= word_WindowBeforeRightClickEvent;
+
+            if (mailItem != null) {
+                mailItem.WriteEvent -= mailItem_WriteEvent;
+                mailItem.SendEvent -= mailItem_SendEvent;
+                mailItem.CloseEvent -= mailItem_CloseEvent;
+                mailItem.BeforeAutoSaveEvent -= mailItem_BeforeAutoSaveEvent;
+            }
+        }
+
+        #endregion Public Methods
+
+        #region Private Methods
+
+        private void mailItem_BeforeAutoSaveEvent(ref bool Cancel) {
+            var doc = WordDocument;
+            if (doc != null) {
+                var rtfChanged = false;
+                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref rtfChanged, ref Cancel);
+            }
+        }
+
+        private void mailItem_CloseEvent(ref bool cancel) {
+            var doc = WordDocument;
+            if (doc != null) {
+                documentEventsHandlerProcessor.WordDocumentBeforeClose(doc, ref cancel);
+            }
+        }
+
+        /// <summary>
+        /// Sending is reported as a close, not a save.
+        /// </summary>
+        private void mailItem_SendEvent(ref bool cancel) {
+            var doc = WordDocument;
+            if (doc != null)
+                documentEventsHandlerProcessor.WordDocumentBeforeClose(doc, ref cancel);
+        }
+
+        private void mailItem_WriteEvent(ref bool cancel) {
+            var doc = WordDocument;
+            if (doc != null) {
+                var rtfChanged = false;
+                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref rtfChanged, ref cancel);
+            }
+        }
+
+        private void word_WindowBeforeRightClickEvent(NetOffice.WordApi.Selection Sel, ref bool Cancel) {
+            // Fires for any Word window, because the subscription is application-wide. It only
+            // requires that this inspector still has a Word document.
+            if (WordDocument != null)
+                documentEventsHandlerProcessor.WordWindowBeforeRightClick(Sel, ref Cancel);
+        }
+
+        private void word_WindowSelectionChangeEvent(NetOffice.WordApi.Selection selection) {
+            if (WordDocument != null)
+                documentEventsHandlerProcessor.WordWindowSelectionChange(selection);
+        }
+
+        #endregion Private Methods
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace QuickSearchCore
+{
+    public interface ILanguageDetectionService
+    {
+        string TextToDetect(string text);
+        bool IsWriterLanguageSupported(string lang);
+        Task<string> DetectLanguageAsync(string text);
+    }
+}

@@ -1,0 +1,12 @@
+namespace QuickSearchCore
+{
+    /// <summary>
+    /// The trigger that opened the helper.
+    /// </summary>
+    public enum QSSources
+    {
+        qsIcon,
+        qsDoubleclick,
+        qsHotkey,
+    }
+}

@@ -1,0 +1,8 @@
+namespace QuickSearchCore
+{
+    public enum QuickSearchAction
+    {
+        Translation,
+        Speller
+    }
+}
