@@ -8,5 +8,11 @@ namespace QuickSearchCore
         qmTranslateIconClick,
         qmCorrectIconClick,
         qmHotkey,
+        // Names the UI code uses for the same three values; qsRouting accepts only 0..2.
+        Translate = qmTranslateIconClick,
+        ModeTranslator = qmTranslateIconClick,
+        Correct = qmCorrectIconClick,
+        QuillIcon = qmCorrectIconClick,
+        TranslateOption = qmHotkey,
     }
 }

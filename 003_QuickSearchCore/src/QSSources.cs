@@ -8,5 +8,8 @@ namespace QuickSearchCore
         qsIcon,
         qsDoubleclick,
         qsHotkey,
+        Icon = qsIcon,
+        DoubleClick = qsDoubleclick,
+        Generic = qsHotkey,
     }
 }

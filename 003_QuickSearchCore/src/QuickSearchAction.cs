@@ -3,6 +3,9 @@ namespace QuickSearchCore
     public enum QuickSearchAction
     {
         Translation,
-        Speller
+        Speller,
+        VelderixChat,
+        Translate = Translation,
+        Correct = Speller
     }
 }

@@ -1,0 +1,44 @@
+namespace Shared.Common.Enums
+{
+    /// <summary>
+    /// Windows virtual-key codes as the keyboard hook reports them (the values of
+    /// System.Windows.Forms.Keys), so that projects without WinForms can name keys. Enter has no
+    /// Return alias here, so Keys.Enter.ToString() gives "Enter".
+    /// </summary>
+    public enum Keys
+    {
+        None = 0,
+        Back = 8,
+        Tab = 9,
+        Enter = 13,
+        ShiftKey = 16,
+        ControlKey = 17,
+        Menu = 18,
+        Pause = 19,
+        CapsLock = 20,
+        Escape = 27,
+        Space = 32,
+        PageUp = 33,
+        PageDown = 34,
+        End = 35,
+        Home = 36,
+        Left = 37,
+        Up = 38,
+        Right = 39,
+        Down = 40,
+        Insert = 45,
+        Delete = 46,
+        D0 = 48, D1, D2, D3, D4, D5, D6, D7, D8, D9,
+        A = 65, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        LWin = 91,
+        RWin = 92,
+        NumPad0 = 96, NumPad1, NumPad2, NumPad3, NumPad4, NumPad5, NumPad6, NumPad7, NumPad8, NumPad9,
+        F1 = 112, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        LShiftKey = 160,
+        RShiftKey = 161,
+        LControlKey = 162,
+        RControlKey = 163,
+        LMenu = 164,
+        RMenu = 165
+    }
+}
