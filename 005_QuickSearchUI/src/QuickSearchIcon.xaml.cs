@@ -279,6 +279,24 @@ namespace QuickSearchUI
         }
 
         /// <summary>
+        /// Detects the selection's language in the background; the result turns writer mode on
+        /// for the languages the correction supports. A result for text no longer shown is dropped.
+        /// </summary>
+        private void DetectLanguage(string text)
+        {
+            if (LanguageDetectionService == null) return;
+            var toDetect = LanguageDetectionService.TextToDetect(text);
+            _detectedString = toDetect;
+            LanguageDetectionService.DetectLanguageAsync(toDetect).ContinueWith(t =>
+            {
+                if (t.Status == TaskStatus.RanToCompletion && _detectedString == toDetect)
+                {
+                    languageDetected(t.Result);
+                }
+            });
+        }
+
+        /// <summary>
         /// If the new selection no longer contains the text last used for detection, the view
         /// resets to default; otherwise the current mode is kept. Settings are always hidden at
         /// first.
@@ -298,6 +316,11 @@ namespace QuickSearchUI
             else
             {
                 SetCurrentView();
+            }
+
+            if (_detectedString == null)
+            {
+                DetectLanguage(automationData.Text);
             }
 
             Show();

@@ -40,6 +40,11 @@ namespace QuickSearchUI
         [DllImport("user32.dll")]
         private static extern IntPtr WindowFromPoint(POINT Point);
 
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetAncestor(IntPtr hWnd, uint gaFlags);
+
+        const uint GA_ROOT = 2;
+
         const int GWL_EXSTYLE = -20;
         const int WS_EX_NOACTIVATE = 0x08000000;
 
@@ -163,6 +168,7 @@ namespace QuickSearchUI
         public QuickSearchWindow()
         {
             InitializeComponent();
+            _closeTimer.Elapsed += OnCloseTimerEvent;
         }
 
         /// <summary>
@@ -182,7 +188,9 @@ namespace QuickSearchUI
                 // there, the pop-up is treated as covered or gone and is hidden.
                 var screenPoint = WindowPlacementService.ConvertToScreen(this.Handle, (int)Left + 50, (int)Top + 50);
                 p = new POINT(screenPoint.X, screenPoint.Y);
-                target_hWnd = WindowFromPoint(p);
+                // The point lies over the web view's child window, so its top-level window is
+                // what is compared.
+                target_hWnd = GetAncestor(WindowFromPoint(p), GA_ROOT);
                 self_hWnd = Handle;
             });
 
@@ -376,6 +384,7 @@ namespace QuickSearchUI
             }
 
             FixOutsideWindowPosition();
+            _closeTimer.Start();
 
             try
             {
@@ -475,6 +484,7 @@ namespace QuickSearchUI
         /// </summary>
         public void HideWindow()
         {
+            _closeTimer.Stop();
             showVersion++;
             nativeContext = new NativeBridge.QuickSearchContext { contextId = ++nativeContextId };
             AutomationWatcher?.StopTimers();
@@ -989,6 +999,22 @@ namespace QuickSearchUI
             {
                 ReportBrowserFailure(ex, version);
             }
+        }
+
+        /// <summary>
+        /// The browser could not be started or recovered for a show. Only the show still current
+        /// hides the pop-up and tells the host, whose page reports quick search unavailable.
+        /// </summary>
+        private void ReportBrowserFailure(Exception ex, long version)
+        {
+            Logger.Error(ex, "Quick Search browser failed");
+            if (version != showVersion || browserState == BrowserState.Closed)
+            {
+                return;
+            }
+
+            HideWindow();
+            QuickSearchHost?.QuickSearchNotAvailable();
         }
 
         private void SetLoadingHotkeys()

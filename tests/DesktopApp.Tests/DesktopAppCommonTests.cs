@@ -171,7 +171,7 @@ namespace DesktopApp.Tests
 
             Assert.Equal("Ctrl+Alt+X", service.GetKeyStringFriendly(VelderixHotkeys.QuickSearchHotKey));
             Assert.Equal("Space", service.GetKeyStringFriendly(VelderixHotkeys.EditHover));
-            Assert.Throws<ArgumentException>(() => service.Register(VelderixHotkeys.QuickSearchHotKey, "x"));
+            Assert.Throws<ArgumentException>(() => service.Register(VelderixHotkeys.QuickSearchHotKey, "ctrl+"));
             service.Register(VelderixHotkeys.QuickSearchHotKey, "");
             Assert.False(service.OnKeyPressed(Keys.X, KeyModifiers.Control | KeyModifiers.Alt, out _));
         }

@@ -69,8 +69,7 @@ namespace DesktopApp.Common.Services
         }
 
         /// <summary>
-        /// An empty key removes the shortcut. A key without a modifier is refused, as a global
-        /// shortcut would take the key from every program.
+        /// An empty key removes the shortcut; a key string that names no key is refused.
         /// </summary>
         public void Register(VelderixHotkeys hotKey, string key)
         {
@@ -85,7 +84,7 @@ namespace DesktopApp.Common.Services
                 }
 
                 var strokes = ParseStrokes(key);
-                if (strokes.Count == 0 || strokes[0].Mod == KeyModifiers.none)
+                if (strokes.Count == 0)
                 {
                     throw new ArgumentException("invalid key combination");
                 }
