@@ -590,7 +590,7 @@ namespace QuickSearchUI
                     // is still hidden.
                     var result = !_qsData.IsSelectionReadOnly && SelectionSource.ReplaceTextSelection(ParentHwnd, _qsData.PrepareTextToReplace(p.text));
                     HideWindow();
-                    return Task.FromResult<object>(new { result });
+                    return Task.FromResult<object>(new { accepted = result });
                 },
                 QuickSearchOpenApp = async (p, ct) => {
                     RequireContext();

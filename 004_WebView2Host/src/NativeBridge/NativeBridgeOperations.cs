@@ -133,6 +133,7 @@ namespace WebView2Host.NativeBridge {
         public Func<EmptyPayload, CancellationToken, Task<object>> QuickSearchExclusionsList { set; get; }
         public Func<OpenAppPayload, CancellationToken, Task<object>> QuickSearchOpenApp { set; get; }
         public Func<EmptyPayload, CancellationToken, Task<object>> QuickSearchOpenFeedback { set; get; }
+        public Func<EmptyPayload, CancellationToken, Task<object>> QuickSearchOpenAccessibilityPreferences { set; get; }
         public Func<EmptyPayload, CancellationToken, Task<object>> QuickSearchOpenSettings { set; get; }
         public Func<EmptyPayload, CancellationToken, Task<object>> QuickSearchReactivate { set; get; }
         public Func<ModePayload, CancellationToken, Task<object>> QuickSearchRememberMode { set; get; }
@@ -183,6 +184,7 @@ namespace WebView2Host.NativeBridge {
             if (operations.QuickSearchExclusionsList != null) bridge.Register("quickSearch.exclusions.list", operations.QuickSearchExclusionsList);
             if (operations.QuickSearchOpenApp != null) bridge.Register("quickSearch.openApp", operations.QuickSearchOpenApp);
             if (operations.QuickSearchOpenFeedback != null) bridge.Register("quickSearch.openFeedback", operations.QuickSearchOpenFeedback);
+            if (operations.QuickSearchOpenAccessibilityPreferences != null) bridge.Register("quickSearch.openAccessibilityPreferences", operations.QuickSearchOpenAccessibilityPreferences);
             if (operations.QuickSearchOpenSettings != null) bridge.Register("quickSearch.openSettings", operations.QuickSearchOpenSettings);
             if (operations.QuickSearchReactivate != null) bridge.Register("quickSearch.reactivate", operations.QuickSearchReactivate);
             if (operations.QuickSearchRememberMode != null) bridge.Register("quickSearch.rememberMode", operations.QuickSearchRememberMode);

@@ -28,7 +28,7 @@ namespace DesktopApp
     public partial class App : Application, ISingleInstanceApp, IDisposable
     {
        public CancellationTokenSource CTS = new CancellationTokenSource();
-        internal readonly Queue<(string cmd, string text, string src, string trg)> PendingDeepLinks = new();
+        internal readonly Queue<(string tab, string text, string lang, string target)> PendingDeepLinks = new();
         internal static ILocalStorageService _localStorage;
         internal static WebViewRegistryHelper _webViewRegistryHelper;
 
@@ -349,7 +349,7 @@ namespace DesktopApp
             // must be called on UI thread
             this.Dispatcher.Invoke(() =>
             {
-                (this.MainWindow as MainWindow)?.Exit(restart: true, force: true);
+                (this.MainWindow as MainWindow)?.Exit(restart: true, exitConfirmed: true);
             });
         }
 
@@ -358,7 +358,7 @@ namespace DesktopApp
             // must be called on UI thread
             this.Dispatcher.Invoke(() =>
             {
-                (this.MainWindow as MainWindow)?.Exit(restart: false, force: true);
+                (this.MainWindow as MainWindow)?.Exit(restart: false, exitConfirmed: true);
             });
         }
 

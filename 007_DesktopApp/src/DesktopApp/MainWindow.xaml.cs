@@ -720,6 +720,9 @@ namespace DesktopApp
             }
 
             CreateQuickSearch(App.LocalStorage);
+            // The UI language the page last applied, until it applies one again.
+            var savedLanguage = App.LocalStorage.GetAsync<string>("UILanguage").GetAwaiter().GetResult();
+            if (!string.IsNullOrEmpty(savedLanguage)) SetUILanguage(savedLanguage);
             // Scaling is initialized with the base width computed in SetWindowSizeAndPosition.
             ScalingService.Init(windowWidth);
 
@@ -839,7 +842,7 @@ namespace DesktopApp
             {
                 if (ex.InnerException != null) Logger.Error(ex.InnerException);
 
-                if (ex.FailureReason == WebViewHostFailureReason.UarInstanceCompletedFailure)
+                if (ex.FailureReason == WebViewHostFailureReason.RuntimeNotFound)
                 {
                     Logger.Error(ex);
                     // After Halt the method returns, so the generic error dialog and
@@ -1265,7 +1268,7 @@ namespace DesktopApp
                     "content.translateRequested",
                     new
                     {
-                        word = word,
+                        text = word,
                         sentence = sentence ?? string.Empty,
                         replace = canInsert,
                         lang = lang ?? string.Empty,
@@ -1340,7 +1343,7 @@ namespace DesktopApp
                     "navigation.modeChangeRequested",
                     new
                     {
-                        mode = nav.ToString(),
+                        tab = nav.ToString(),
                     });
             }
             catch (Exception ex)
@@ -1601,18 +1604,24 @@ namespace DesktopApp
                     return Task.FromResult<object>(new { text = selection.Text ?? string.Empty });
                 },
                 SelectionReplaceText = (p, ct) => Task.FromResult<object>(
-                    new { replaced = TextSelectionReplace(p.text) }),
+                    new { accepted = TextSelectionReplace(p.text) }),
                 QuickSearchExclusionsList = (p, ct) =>
                 {
                     RequireQuickSearch();
                     return Task.FromResult<object>(
-                        new { exclusions = _qSAvailabilityHelper.ExcludedAppsAndDomains });
+                        new { names = _qSAvailabilityHelper.ExcludedAppsAndDomains });
                 },
                 QuickSearchExclusionsDelete = (p, ct) =>
                 {
                     RequireQuickSearch();
                     _qSAvailabilityHelper.ExcludeUnsupportedApp(p.name);
                     return Task.FromResult<object>(null);
+                },
+                QuickSearchOpenAccessibilityPreferences = async (p, ct) =>
+                {
+                    // Windows' own accessibility settings.
+                    await UriHelper.OpenWebUrl("ms-settings:easeofaccess");
+                    return null;
                 },
                 QuickSearchReactivate = (p, ct) =>
                 {
@@ -1682,12 +1691,12 @@ namespace DesktopApp
                 },
                 OfficeGetInfo = (p, ct) => Task.FromResult<object>(new
                 {
-                    offices = OfficeRegistry.OfficeParams.Apps
+                    apps = OfficeRegistry.OfficeParams.Apps
                         .Where(x => x.Value)
                         .Select(x => new
                         {
-                            name = x.Key,
-                            registered = OfficeRegistry.IsRegisteredOffice(x.Key),
+                            app = x.Key,
+                            installed = OfficeRegistry.IsRegisteredOffice(x.Key),
                         }).ToArray(),
                 }),
                 OfficeRegisterAddin = (p, ct) =>

@@ -56,5 +56,14 @@ namespace DesktopApp.QuickSearchServices
         public Task QuickSearchNotAvailable() => _mainWindow.QuickSearchNotAvailable();
         public void BringAppToFront() => DesktopApp.App.Current.BringToFront();
         public void ExitWithConfirm() => _mainWindow.ExitWithConfirm();
+
+        /// <summary>
+        /// The pop-up asks to quit; the exit dialog is queued so the bridge call can return first.
+        /// </summary>
+        public Task VelderixClosing()
+        {
+            _mainWindow.Dispatcher.BeginInvoke(new System.Action(ExitWithConfirm));
+            return Task.CompletedTask;
+        }
     }
 }

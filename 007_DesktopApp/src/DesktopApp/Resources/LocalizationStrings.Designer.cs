@@ -1,4 +1,4 @@
-namespace GarnoRix.Resources {
+namespace DesktopApp.Resources {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -26,7 +26,7 @@ namespace GarnoRix.Resources {
         public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if ((resourceMan == null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("GarnoRix.Resources.LocalizationStrings", typeof(LocalizationStrings).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("DesktopApp.Resources.LocalizationStrings", typeof(LocalizationStrings).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -48,7 +48,7 @@ namespace GarnoRix.Resources {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Open GarnoRix automatically when Windows starts?.
+        ///   Looks up a localized string similar to Open Sample Editor automatically when Windows starts?.
         /// </summary>
         public static string AllowRunOnStartup_Message {
             get {
@@ -57,7 +57,7 @@ namespace GarnoRix.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Configure GarnoRix.
+        ///   Looks up a localized string similar to Configure Sample Editor.
         /// </summary>
         public static string AllowRunOnStartup_Title {
             get {
@@ -66,7 +66,7 @@ namespace GarnoRix.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to GarnoRix.
+        ///   Looks up a localized string similar to Sample Editor.
         /// </summary>
         public static string AppTitle {
             get {
@@ -75,21 +75,11 @@ namespace GarnoRix.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Do you really want to exit GarnoRix?.
+        ///   Looks up a localized string similar to Do you really want to exit Sample Editor?.
         /// </summary>
         public static string ExitConfirm_Message {
             get {
                 return ResourceManager.GetString("ExitConfirm_Message", resourceCulture);
-            }
-        }
-        
-        /// <summary>
-        ///   Looks up a localized resource of type System.Drawing.Icon similar to (Icon).
-        /// </summary>
-        public static System.Drawing.Icon GingerIcon {
-            get {
-                object obj = ResourceManager.GetObject("GingerIcon", resourceCulture);
-                return ((System.Drawing.Icon)(obj));
             }
         }
         
@@ -139,6 +129,15 @@ namespace GarnoRix.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Minimize.
+        /// </summary>
+        public static string TooltipButtonMinimize {
+            get {
+                return ResourceManager.GetString("TooltipButtonMinimize", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Properties (Ctrl+P).
         /// </summary>
         public static string TooltipButtonProperties {
@@ -166,6 +165,15 @@ namespace GarnoRix.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Version {0} is available.
+        /// </summary>
+        public static string Updater_Message_NewVersion {
+            get {
+                return ResourceManager.GetString("Updater_Message_NewVersion", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to This update will personalize and extend your experience with new useful features..
         /// </summary>
         public static string Updater_Message_MandatoryUpdate {
@@ -175,7 +183,7 @@ namespace GarnoRix.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to GarnoRix has been updated. The new version will be active after you restart..
+        ///   Looks up a localized string similar to Sample Editor has been updated. The new version will be active after you restart..
         /// </summary>
         public static string Updater_Message_UpdatedAndRestart {
             get {
@@ -193,7 +201,7 @@ namespace GarnoRix.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to GarnoRix update available.
+        ///   Looks up a localized string similar to Sample Editor update available.
         /// </summary>
         public static string Updater_Title_UpdateAvailable {
             get {
