@@ -1113,7 +1113,7 @@ namespace DesktopApp.OfficeAddin
         {
             try
             {
-                if (inspector.Class == NetOffice.OutlookApi.Enums.OlObjectClass.olInspector)
+                if (inspector.Class == NetOffice.OutlookApi.Enums.OlObjectClass.olExplorer)
                 {
                     OutlookApi._Explorer explorer = hostApplicationEvents.Host.Value.AsOutlookApplication.ActiveExplorer();
 
@@ -1140,7 +1140,7 @@ namespace DesktopApp.OfficeAddin
                         return officeWindow;
                     }
                 }
-                else if (inspector.Class == NetOffice.OutlookApi.Enums.OlObjectClass.olMail)
+                else if (inspector.Class == NetOffice.OutlookApi.Enums.OlObjectClass.olInspector)
                 {
                     var doc = inspector.WordEditor as NetOffice.WordApi.Document;
                     if (doc != null)
@@ -1200,7 +1200,7 @@ namespace DesktopApp.OfficeAddin
 
 
 
-                if (inspector.Class == NetOffice.OutlookApi.Enums.OlObjectClass.olMail)
+                if (inspector.Class == NetOffice.OutlookApi.Enums.OlObjectClass.olInspector)
                 {
                     try
                     {
@@ -1213,7 +1213,7 @@ namespace DesktopApp.OfficeAddin
                         return false;
                     }
                 }
-                else if (inspector.Class == NetOffice.OutlookApi.Enums.OlObjectClass.olInspector)
+                else if (inspector.Class == NetOffice.OutlookApi.Enums.OlObjectClass.olExplorer)
                 {
                     try
                     {

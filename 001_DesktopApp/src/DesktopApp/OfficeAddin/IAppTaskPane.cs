@@ -1,4 +1,4 @@
-using Addin;
+using static DesktopApp.OfficeAddin.Addin;
 using System;
 
 namespace DesktopApp.OfficeAddin

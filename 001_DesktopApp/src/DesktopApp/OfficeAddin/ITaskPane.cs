@@ -1,4 +1,4 @@
-using Addin;
+using static DesktopApp.OfficeAddin.Addin;
 using NetOffice.OfficeApi;
 using System;
 using System.Drawing;
