@@ -36,10 +36,12 @@ namespace NetOffice.Host
         public static Type FindControlType(string progId)
         {
             if (registered.TryGetValue(progId, out var type)) return type;
-            return AppDomain.CurrentDomain.GetAssemblies()
+            type = AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
                 .FirstOrDefault(t => t.GetCustomAttributes(typeof(ProgIdAttribute), false).Cast<ProgIdAttribute>().Any(p => p.Value == progId)
                     || t.FullName == progId);
+            if (type != null) registered[progId] = type;
+            return type;
         }
 
         public TaskPane CreateCTP(string cTPAxID, string cTPTitle, object cTPParentWindow)

@@ -361,7 +361,7 @@ namespace DesktopApp.OfficeAddin.Control
                     Logger.Error(exc.InnerException);
                 }
 
-                if (exc.FailureReason == WebViewHostFailureReason.CoreWebView2NotInitializedRuntimeNotFound)
+                if (exc.FailureReason == WebViewHostFailureReason.RuntimeNotFound)
                 {
                     Logger.Error(exc);
                     Halt("It seems that Microsoft WebView 2 component was uninstalled from your system. Please reinstall Velderix.");
@@ -704,6 +704,13 @@ namespace DesktopApp.OfficeAddin.Control
             {
                 await OnApiException(ex, onError);
             }
+        }
+
+        private bool IsProtected
+        {
+            // Documents marked final and those under any protection are both treated as read-only;
+            // a presentation is read-only when marked final.
+            get => IsPowerPoint ? Presentation.Final : Document.Final || Document.ProtectionType != WdProtectionType.wdNoProtection;
         }
 
         private WordApi.Window GetActiveWindow()
@@ -1149,13 +1156,13 @@ namespace DesktopApp.OfficeAddin.Control
             int argument = 0;
             switch (command)
             {
-                case Addin.AddInRibbonCommands.ShowVelderix:
+                case Addin.AddInRibbonCommands.Correct:
                     argument = 1;
                     break;
-                case Addin.AddInRibbonCommands.ShowEditor:
+                case Addin.AddInRibbonCommands.Rephrase:
                     argument = 2;
                     break;
-                case Addin.AddInRibbonCommands.SpellCheck:
+                case Addin.AddInRibbonCommands.Listen:
                     bool isWord = (GetSelection()?.Length > 0);
                     argument = isWord ? 4 : 3;
                     break;
@@ -1174,7 +1181,7 @@ namespace DesktopApp.OfficeAddin.Control
                 {
                     await this.Dispatcher.InvokeAsync(async () => await _webViewHost.PublishNativeEventAsync(
                             "office.startRequested",
-                            new { argument, appId }));
+                            new { mode = argument, addinId = appId }));
                 }
                 catch (Exception exc)
                 {
@@ -1233,7 +1240,7 @@ namespace DesktopApp.OfficeAddin.Control
             {
                 await _webViewHost.PublishNativeEventAsync(
                     "office.visibilityChanged",
-                    new { visible });
+                    new { isVisible = visible });
             }
             catch (Exception ex)
             {
@@ -1273,7 +1280,7 @@ namespace DesktopApp.OfficeAddin.Control
             {
                 await _webViewHost.PublishNativeEventAsync(
                     "office.settingsChanged",
-                    new { uiLang });
+                    new { uiLanguage = uiLang });
             }
             catch (Exception ex)
             {
@@ -1287,7 +1294,7 @@ namespace DesktopApp.OfficeAddin.Control
             {
                 await _webViewHost.PublishNativeEventAsync(
                     "office.authCompleted",
-                    new { token });
+                    new { refreshToken = token });
             }
             catch (Exception ex)
             {
@@ -1444,7 +1451,7 @@ namespace DesktopApp.OfficeAddin.Control
                     return null;
                 },
                 OfficeApplicationInfoGet = (_, __) => Task.FromResult<object>(
-                    new { name = officeAppInfo.IsOutlook ? "Outlook" : officeAppInfo.IsWord ? "Word" : officeAppInfo.IsPowerPoint ? "PowerPoint" : "" }),
+                    new { Name = officeAppInfo.IsOutlook ? "Outlook" : officeAppInfo.IsWord ? "Word" : officeAppInfo.IsPowerPoint ? "PowerPoint" : "" }),
                 OfficeAddinModeSet = (payload, __) =>
                 {
                     _authServerInstance.SetData(new RibbonStateData(int.Parse(payload.value)));
@@ -1457,12 +1464,12 @@ namespace DesktopApp.OfficeAddin.Control
                     InitDocumentAnalysis(payload.mode == "Selection" ? Modes.Selection : Modes.Document);
                     return Task.FromResult<object>(new
                     {
-                        @protected = IsProtected,
-                        trackRevisions = !IsPowerPoint && Document != null && Document.TrackRevisions,
-                        total = RangesList.Count,
-                        firstId = RangesList.FirstOrDefault()?.Id ?? "",
-                        lastId = RangesList.LastOrDefault()?.Id ?? "",
-                        mode = payload.mode
+                        Protected = IsProtected,
+                        RevisionsOn = !IsPowerPoint && Document != null && Document.TrackRevisions,
+                        Total = RangesList.Count,
+                        FirstId = RangesList.FirstOrDefault()?.Id ?? "",
+                        LastId = RangesList.LastOrDefault()?.Id ?? "",
+                        Mode = payload.mode
                     });
                 },
                 OfficeSentenceGet = (payload, __) => Task.FromResult(NativeGetSentence(payload.id)),

@@ -1,18 +1,8 @@
 using System;
 using System.Windows.Forms;
-using GarnoRix.OfficeAddin;
-using NetOffice.WordApi;
 
-namespace GarnoRix.OfficeAddin
+namespace DesktopApp.OfficeAddin.Control.Common
 {
-    public static class WordExtensions
-    {
-        public static string AsText(this Range rng)
-        {
-            return rng.Text;
-        }
-    }
-
     internal static class DrawingControl
     {
         //Constant for Win32 API calls to suspend a specific messages.
@@ -26,7 +16,7 @@ namespace GarnoRix.OfficeAddin
             int lParam);
 
         //To resume Drawing for target 
-        public static void ResumeDrawing(this Control parent)
+        public static void ResumeDrawing(this System.Windows.Forms.Control parent)
         {
             // Turning redraw back on does not repaint what changed while it was off, so Refresh
             // forces a full repaint.
