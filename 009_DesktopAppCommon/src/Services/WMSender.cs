@@ -30,7 +30,7 @@ namespace DesktopApp.Common.Services
         public static long GetSenderId(object sender)
         {
             return (long)Ids.GetValue(sender, _ =>
-                (object)((long)((Process.GetCurrentProcess().Id & 0x7FFF) << 16) | (Interlocked.Increment(ref _next) & 0xFFFF) | 1L << 30));
+                (object)(long)((Process.GetCurrentProcess().Id & 0x3FFF) << 16 | (Interlocked.Increment(ref _next) & 0xFFFF) | 1 << 30));
         }
 
         public static void SendMessage(long senderId, Consts.GLOBAL_NOTIFY_MESSAGE_TYPES type)
