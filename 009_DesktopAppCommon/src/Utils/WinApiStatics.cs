@@ -64,14 +64,35 @@ namespace DesktopApp.Common.Utils
             return found;
         }
 
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetDC(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
+        [DllImport("gdi32.dll")]
+        private static extern int GetDeviceCaps(IntPtr hdc, int nIndex);
+
+        private const int LOGPIXELSX = 88, LOGPIXELSY = 90;
+
         /// <summary>
-        /// The desktop's DPI on each axis (96 at 100 %).
+        /// The desktop's DPI on each axis (96 at 100 %). Without a Windows desktop it is 96.
         /// </summary>
         public static PointF QueryDesktopDpi()
         {
-            using (var graphics = Graphics.FromHwnd(IntPtr.Zero))
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             {
-                return new PointF(graphics.DpiX, graphics.DpiY);
+                return new PointF(96, 96);
+            }
+
+            var dc = GetDC(IntPtr.Zero);
+            try
+            {
+                return new PointF(GetDeviceCaps(dc, LOGPIXELSX), GetDeviceCaps(dc, LOGPIXELSY));
+            }
+            finally
+            {
+                ReleaseDC(IntPtr.Zero, dc);
             }
         }
     }

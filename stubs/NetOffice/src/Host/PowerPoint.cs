@@ -295,10 +295,8 @@ namespace NetOffice.Host.PowerPoint
             foreach (var reference in ranges)
             {
                 if (!reference.TryGetTarget(out var range)) continue;
-                // The same rules as Word's: after the edit, move; inside it, snap to the new text.
-                int s0 = range.Offset, e0 = range.Offset + range.Count, end = start + length;
-                var s1 = s0 < start ? s0 : s0 >= end ? s0 + delta : start;
-                var e1 = e0 <= start ? e0 : e0 >= end ? e0 + delta : start + inserted.Length;
+                var s1 = TextEdit.MoveStart(range.Offset, start, start + length, delta);
+                var e1 = TextEdit.MoveEnd(range.Offset + range.Count, start, start + length, inserted.Length, delta);
                 range.Offset = s1;
                 range.Count = Math.Max(0, e1 - s1);
             }

@@ -215,9 +215,7 @@ namespace NetOffice.Host.Word
         }
 
         /// <summary>
-        /// Replaces [start, end) with the text. Ranges after it move by the change; a range
-        /// starting inside it starts where the new text does, one ending inside it ends where the
-        /// new text ends; a range that ends where text is inserted does not grow.
+        /// Replaces [start, end) with the text; the ranges over the document follow (TextEdit).
         /// </summary>
         internal void Replace(int start, int end, string inserted)
         {
@@ -236,16 +234,13 @@ namespace NetOffice.Host.Word
             foreach (var reference in ranges)
             {
                 if (!reference.TryGetTarget(out var range)) continue;
-                range.RawStart = MoveStart(range.RawStart, start, end, delta);
-                range.RawEnd = Math.Max(range.RawStart, MoveEnd(range.RawEnd, start, end, inserted.Length, delta));
+                range.RawStart = TextEdit.MoveStart(range.RawStart, start, end, delta);
+                range.RawEnd = Math.Max(range.RawStart, TextEdit.MoveEnd(range.RawEnd, start, end, inserted.Length, delta));
             }
 
             Application.OnDocumentChange();
         }
 
-        private static int MoveStart(int p, int start, int end, int delta) => p < start ? p : p >= end ? p + delta : start;
-
-        private static int MoveEnd(int p, int start, int end, int length, int delta) => p <= start ? p : p >= end ? p + delta : start + length;
 
         /// <summary>
         /// Sentence bounds over the whole text: a sentence ends after . ! or ? and the spaces that
