@@ -23,6 +23,8 @@ namespace DesktopApp.Common.Services
         private readonly Dictionary<VelderixHotkeys, HotkeyDefinition> _definitions = new Dictionary<VelderixHotkeys, HotkeyDefinition>();
         private readonly Dictionary<VelderixHotkeys, Action<VelderixHotkeys>> _handlers = new Dictionary<VelderixHotkeys, Action<VelderixHotkeys>>();
         private readonly Dictionary<VelderixHotkeys, DateTime> _firstStrokes = new Dictionary<VelderixHotkeys, DateTime>();
+        // Key strings parsed once: every key press in the system reaches OnKeyPressed.
+        private readonly Dictionary<string, List<Stroke>> _parsed = new Dictionary<string, List<Stroke>>();
         private readonly object _lock = new object();
 
         public HotkeyService(int delay, HotkeyDefinition[] hotkeyDefinitions)
@@ -44,7 +46,7 @@ namespace DesktopApp.Common.Services
             {
                 lock (_lock)
                 {
-                    return _definitions.Values.Any(d => d.IsEnabled && ParseStrokes(d.KeyString).Any(s => s.Mod == KeyModifiers.Control && s.Key == Keys.C));
+                    return _definitions.Values.Any(d => d.IsEnabled && Strokes(d.KeyString).Any(s => s.Mod == KeyModifiers.Control && s.Key == Keys.C));
                 }
             }
         }
@@ -83,7 +85,7 @@ namespace DesktopApp.Common.Services
                     return;
                 }
 
-                var strokes = ParseStrokes(key);
+                var strokes = Strokes(key);
                 if (strokes.Count == 0)
                 {
                     throw new ArgumentException("invalid key combination");
@@ -115,7 +117,7 @@ namespace DesktopApp.Common.Services
                 var now = DateTime.UtcNow;
                 foreach (var definition in _definitions.Values.Where(d => d.IsEnabled && _handlers.ContainsKey(d.Hotkey)))
                 {
-                    var strokes = ParseStrokes(definition.KeyString);
+                    var strokes = Strokes(definition.KeyString);
                     if (strokes.Count == 0)
                     {
                         continue;
@@ -159,6 +161,13 @@ namespace DesktopApp.Common.Services
             }
 
             return fired.Count > 0;
+        }
+
+        private List<Stroke> Strokes(string key)
+        {
+            if (key == null) return new List<Stroke>();
+            if (!_parsed.TryGetValue(key, out var strokes)) _parsed[key] = strokes = ParseStrokes(key);
+            return strokes;
         }
 
         /// <summary>
