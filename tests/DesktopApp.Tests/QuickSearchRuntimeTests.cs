@@ -57,6 +57,15 @@ namespace DesktopApp.Tests
             Assert.False(EdgeHelper.IsMenuEdgeEnabled);
         }
 
+        [Fact]
+        public void Copy_and_paste_keystrokes_go_out_in_the_record_size_that_SendInput_checks()
+        {
+            // Windows' INPUT: 28 bytes in a 32-bit process, 40 in a 64-bit one; SendInput sends
+            // nothing for another size.
+            var input = typeof(EdgeHelper).Assembly.GetType("QuickSearchRuntime.Helpers.NativeMethods+INPUT");
+            Assert.Equal(IntPtr.Size == 8 ? 40 : 28, System.Runtime.InteropServices.Marshal.SizeOf(input));
+        }
+
         private QSAvailabilityHelper Rules() => new QSAvailabilityHelper(new LocalStorageService(Path.Combine(folder, "settings.json")));
 
         private static QuickSearchData Selection(string app, string text = "some words", bool readOnly = true, string domain = null, string url = null)

@@ -57,7 +57,7 @@ namespace QuickSearchRuntime.Services
         /// </summary>
         public QSAvailabilityHelper Helper { get; set; }
 
-        public QuickSearchData CurrentQuickSearchData { get; private set; } = new AutomationQuickSearchData();
+        public QuickSearchData CurrentQuickSearchData { get; internal set; } = new AutomationQuickSearchData();
 
         private bool IsShuttingDown => _options.ShutdownHandle?.WaitOne(0) == true;
 
@@ -158,11 +158,14 @@ namespace QuickSearchRuntime.Services
         /// <summary>
         /// Takes the selection through the clipboard where UI Automation is not enough: for the
         /// shortcut (nothing was read yet) and in programs whose automation text is unreliable.
+        /// The shortcut's selection is copied once: the icon's branch it goes on to finds the text
+        /// taken.
         /// </summary>
         public void UpdateTextUsingClipboard(QSModes qsMode)
         {
             var data = CurrentQuickSearchData;
-            if (qsMode != QSModes.qmHotkey && !(data.AppName != null && data.AlwaysUseCtrlC))
+            if (qsMode != QSModes.qmHotkey && !(data.AppName != null && data.AlwaysUseCtrlC)
+                || qsMode == QSModes.qmHotkey && data.InitialText != null)
             {
                 return;
             }
@@ -443,7 +446,7 @@ namespace QuickSearchRuntime.Services
             }
         }
 
-        private void SetBounds(QuickSearchData data, Rect[] rects)
+        internal void SetBounds(QuickSearchData data, Rect[] rects)
         {
             if (rects.Length == 0)
             {

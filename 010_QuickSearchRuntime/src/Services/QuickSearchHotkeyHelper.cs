@@ -1,6 +1,7 @@
 using NLog;
 using QuickSearchCore;
 using System;
+using System.Windows;
 using System.Windows.Threading;
 
 namespace QuickSearchRuntime.Services
@@ -26,11 +27,17 @@ namespace QuickSearchRuntime.Services
             var host = options.QuickSearchHost;
             try
             {
-                var data = _module.AutomationWatcher.CurrentQuickSearchData;
+                var watcher = (AutomationWatcher)_module.AutomationWatcher;
                 var selection = _module.SelectionSource;
-                data.Hwnd = selection.GetForegroundWindow();
-                data.AppName = Helpers.NativeMethods.GetProcessName(selection.GetForegroundWindowProcessId());
-                data.QSMode = QSModes.qmHotkey;
+                // A selection of its own: nothing of the last one the watcher saw is kept but the
+                // source the host set for this press.
+                var data = new AutomationQuickSearchData
+                {
+                    QSSource = watcher.CurrentQuickSearchData.QSSource,
+                    Hwnd = selection.GetForegroundWindow(),
+                    AppName = Helpers.NativeMethods.GetProcessName(selection.GetForegroundWindowProcessId()),
+                    QSMode = QSModes.qmHotkey,
+                };
 
                 if (!(_module.QSAvailabilityHelper?.IsAppHotKeySupported(data.AppName) ?? true))
                 {
@@ -38,7 +45,15 @@ namespace QuickSearchRuntime.Services
                     return;
                 }
 
-                _module.AutomationWatcher.UpdateTextUsingClipboard(QSModes.qmHotkey);
+                // The focused element's selection gives the bounds and whether it can be replaced;
+                // without it the pop-up is placed at the mouse.
+                watcher.TryGetFocusedSelectionContext(out var context);
+                data.IsSelectionReadOnly = context?.IsSelectionReadOnly ?? false;
+                var bounds = context?.Bounds ?? new double[0];
+                watcher.SetBounds(data, bounds.Length < 4 ? new Rect[0] : new[] { new Rect(bounds[0], bounds[1], bounds[2], bounds[3]) });
+                watcher.CurrentQuickSearchData = data;
+
+                watcher.UpdateTextUsingClipboard(QSModes.qmHotkey);
                 if (string.IsNullOrWhiteSpace(data.Text))
                 {
                     dispatcher.Invoke(() =>
@@ -49,28 +64,8 @@ namespace QuickSearchRuntime.Services
                     return;
                 }
 
-                // Placed at the mouse, since the copy gives no selection bounds.
-                var mouse = selection.GetMousePosition();
-                data.FirstSelectionLeft = data.LastSelectionLeft = mouse.X;
-                data.FirstSelectionTop = data.LastSelectionTop = mouse.Y;
-                data.FirstSelectionHeight = data.LastSelectionHeight = 16;
-                data.IsOneSelection = true;
-
-                var limit = data.IsHieroglyph ? QuickSearchConsts.QuickSearchHieroglyphsCount : QuickSearchConsts.QuickSearchSymbolsCountHotKey;
-                if (QuickSearchData.UseQSForShortcut && data.Text.Length <= limit)
-                {
-                    _module.UiService.ShowWindow(false, string.Empty, data);
-                    return;
-                }
-
-                dispatcher.Invoke(async () =>
-                {
-                    if (host != null)
-                    {
-                        await host.TranslateText(data.Text, string.Empty, -1, data.IsSelectionReadOnly, null, data);
-                    }
-                    options.ShellService?.BringAppToFront();
-                });
+                // The icon's branch for the shortcut: the pop-up, the Edge alert, or the main window.
+                dispatcher.Invoke(() => _module.Icon.ActivateTranslation(false, QSModes.TranslateOption));
             }
             catch (Exception ex)
             {
