@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using DesktopApp.Common;
@@ -163,6 +164,49 @@ namespace DesktopApp.Tests
                 var control = run.Control;
                 Assert.True(draft.CurrentItem.Close());
                 Assert.True(control.Disposed);
+            }
+        }
+
+        [Fact]
+        public void Every_open_compose_window_hears_its_own_selections_whatever_closed_before_it()
+        {
+            var outlook = new OutlookApplication();
+            var first = outlook.Compose("First", "Hello all.");
+            object context = first;
+            using (var run = new OfficeRun(outlook, "Microsoft.Outlook.Mail.Compose", () => context))
+            {
+                run.Ribbon.Click("correct");
+                var second = outlook.Compose("Second", "Dear team.");
+                context = second;
+                run.Ribbon.Click("correct");
+                Assert.True(first.CurrentItem.Close());
+                var third = outlook.Compose("Third", "Hi there.");
+                context = third;
+                run.Ribbon.Click("correct");
+
+                var heard = new System.Collections.Generic.List<object>();
+                ((RecordingPane)run.Factory.Panes.Last().ContentControl).Events.WindowSelectionChanged
+                    .Subscribe(s => heard.Add(s.AsWordDocumentSelection.Document.UnderlyingObject));
+                second.WordEditor.Select(0, 4);
+                third.WordEditor.Select(0, 2);
+                Assert.Equal(new object[] { second.WordEditor, third.WordEditor }, heard);
+            }
+        }
+
+        [Fact]
+        public void A_mail_read_in_its_own_window_has_the_buttons_and_its_reply_opens_there()
+        {
+            var outlook = new OutlookApplication();
+            var mail = outlook.Receive("Report", "The report is ready.");
+            var window = outlook.Display(mail);
+            using (var run = new OfficeRun(outlook, "Microsoft.Outlook.Mail.Read", () => window, "TabReadMessage"))
+            {
+                Assert.Equal(new[] { "openRead", "correctRead", "rephraseRead", "listenRead", "activateReplyRead" }, run.Ribbon.Controls.Select(c => c.Id));
+
+                run.Ribbon.Click("activateReplyRead");
+
+                Assert.Equal(new[] { "Reply" }, window.CommandBars.Executed);
+                Assert.Equal("RE: Report", outlook.ActiveInspector().CurrentItem.Subject);
             }
         }
 

@@ -25,13 +25,13 @@ namespace DesktopApp.Tests
             TaskPaneFactory.Register("GarnoRix.OfficeAddin.AppTaskPane", typeof(RecordingPane));
         }
 
-        public OfficeRun(object application, string ribbonId, Func<object> context)
+        public OfficeRun(object application, string ribbonId, Func<object> context, string tab = null)
         {
             this.application = application;
             Array custom = new object[0];
             ((IDTExtensibility2)Addin).OnConnection(application, ext_ConnectMode.ext_cm_Startup, Addin, ref custom);
             ((ICustomTaskPaneConsumer)Addin).CTPFactoryAvailable(Factory);
-            Ribbon = new Ribbon(Addin, ((IRibbonExtensibility)Addin).GetCustomUI(ribbonId), context);
+            Ribbon = new Ribbon(Addin, ((IRibbonExtensibility)Addin).GetCustomUI(ribbonId), context, tab);
             Ribbon.Load();
             ((IDTExtensibility2)Addin).OnStartupComplete(ref custom);
         }
@@ -62,6 +62,7 @@ namespace DesktopApp.Tests
         public readonly List<bool> Visibility = new List<bool>();
         public IOfficeWindow Window;
         public OfficeDocument Document;
+        public HostApplicationEvents Events;
         public bool Disposed;
 
         public event Action OnSizeChanged;
@@ -72,6 +73,7 @@ namespace DesktopApp.Tests
         {
             Document = doc;
             Window = ow;
+            Events = hostApplicationEvents;
         }
 
         public void OnVisibilityChanged(bool b) => Visibility.Add(b);

@@ -14,10 +14,10 @@ namespace DesktopApp.OfficeAddin {
         #region Private Properties
         private readonly NetOffice.OutlookApi.Inspector inspector;
         /// <summary>
-        /// Static and shared by every inspector, so Word window events are hooked only once per
-        /// Word application. The first inspector's handlers receive events for all of them.
+        /// The editor's Word application. Its window events are application-wide, so each inspector
+        /// passes on only those of its own document.
         /// </summary>
-        private static NetOffice.WordApi.Application word;
+        private readonly NetOffice.WordApi.Application word;
         private readonly NetOffice.OutlookApi.MailItem mailItem;
 
         private readonly IDocumentEventsHandler documentEventsHandlerProcessor;
@@ -108,14 +108,9 @@ namespace DesktopApp.OfficeAddin {
 
             // Throws when WordDocument is null, because the cast yields null and then Application
             // is dereferenced.
-            var wordNew = ((NetOffice.WordApi._Document)WordDocument).Application;
-            if (wordNew != word) {
-                word = wordNew;
-                // Only on a change of Word application. The handlers stay bound to the inspector
-                // that first saw it.
-                word.WindowSelectionChangeEvent += word_WindowSelectionChangeEvent;
-                word.WindowBeforeRightClickEvent += word_WindowBeforeRightClickEvent;
-            }
+            word = ((NetOffice.WordApi._Document)WordDocument).Application;
+            word.WindowSelectionChangeEvent += word_WindowSelectionChangeEvent;
+            word.WindowBeforeRightClickEvent += word_WindowBeforeRightClickEvent;
 
             mailItem = inspector.CurrentItem as MailItem;
             if (mailItem != null) {
@@ -134,9 +129,7 @@ namespace DesktopApp.OfficeAddin {
         #region Public Methods
 
         /// <summary>
-        /// Removes the shared Word handlers, even though other inspectors may rely on them, and
-        /// leaves the static field set. A later inspector on the same Word therefore will not
-        /// subscribe again.
+        /// Removes this inspector's handlers only; other compose windows keep theirs.
         /// </summary>
         public void Dispose() {
             word.WindowSelectionChangeEvent -= word_WindowSelectionChangeEvent;
@@ -187,14 +180,13 @@ namespace DesktopApp.OfficeAddin {
         }
 
         private void word_WindowBeforeRightClickEvent(NetOffice.WordApi.Selection Sel, ref bool Cancel) {
-            // Fires for any Word window, because the subscription is application-wide. It only
-            // requires that this inspector still has a Word document.
-            if (WordDocument != null)
+            // Fires for any Word window, because the subscription is application-wide.
+            if (Sel.Document == WordDocument)
                 documentEventsHandlerProcessor.WordWindowBeforeRightClick(Sel, ref Cancel);
         }
 
         private void word_WindowSelectionChangeEvent(NetOffice.WordApi.Selection selection) {
-            if (WordDocument != null)
+            if (selection.Document == WordDocument)
                 documentEventsHandlerProcessor.WordWindowSelectionChange(selection);
         }
 

@@ -180,7 +180,8 @@ namespace NetOffice.Host
     /// <summary>
     /// One ribbon as Office shows it: the controls of the add-in's ribbon XML, whose states Office
     /// reads through the callbacks the XML names, by reflection on the add-in. Invalidate reads
-    /// them again for the current window.
+    /// them again for the current window. A window shows the controls of its tab (idMso), or of
+    /// every tab when none is named; XML whose ids repeat is refused, as Office refuses it.
     /// </summary>
     public class Ribbon : IRibbonUI
     {
@@ -188,13 +189,15 @@ namespace NetOffice.Host
         private readonly object addin;
         private readonly Func<object> context;
 
-        public Ribbon(object addin, string xml, Func<object> context)
+        public Ribbon(object addin, string xml, Func<object> context, string tab = null)
         {
             this.addin = addin;
             this.context = context;
             var document = XDocument.Parse(xml);
+            var ids = document.Descendants().Select(e => (string)e.Attribute("id")).Where(id => id != null).ToList();
+            if (ids.Distinct().Count() != ids.Count) throw new ArgumentException("The ribbon XML repeats a control id.");
             OnLoad = (string)document.Root.Attribute("onLoad");
-            Controls = document.Descendants()
+            Controls = document.Descendants().Where(e => tab == null || e.Ancestors().Any(t => t.Name.LocalName == "tab" && (string)t.Attribute("idMso") == tab))
                 .Where(e => e.Attribute("id") != null && (e.Attribute("onAction") != null || StateCallbacks.Any(c => e.Attribute(c) != null)))
                 .Select(e => new RibbonControlInfo
                 {

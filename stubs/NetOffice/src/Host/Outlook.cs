@@ -57,6 +57,11 @@ namespace NetOffice.Host.Outlook
             return Open(new OutlookInspector(this, new MailItem(this, subject, body, format)));
         }
 
+        /// <summary>
+        /// A received mail opened in its own window (an inspector) to be read.
+        /// </summary>
+        public OutlookInspector Display(MailItem mail) => Open(new OutlookInspector(this, mail));
+
         internal OutlookInspector Open(OutlookInspector inspector)
         {
             Inspectors.Add(inspector);

@@ -819,12 +819,16 @@ namespace DesktopApp.OfficeAddin.Control
             {
                 if (sel.IsWord)
                 {
-                    sel.Range.Move();
+                    // Selection.Range is a range of its own: the collapsed one is selected.
+                    var range = sel.Range;
+                    range.Move();
+                    range.Select();
                 }
                 else
                 {
                     sel.Slide?.Select();
                 }
+                onSelectionChangedEventEnabled.OnNext(true);
                 return true;
             }
 
