@@ -130,5 +130,20 @@ namespace DesktopApp.Tests
             Assert.True(sample.Length <= 200);
             Assert.EndsWith("word", sample);
         }
+
+        [Fact]
+        public void The_office_tutorial_ships_beside_the_program_as_a_word_document()
+        {
+            // Where office.showTutorial falls back to when the UI language has no tutorial: in the
+            // program's folder (the tests' output, which the program's content is copied to).
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tutorial/tutorial-en.docx");
+            using (var package = System.IO.Packaging.Package.Open(File.OpenRead(path), FileMode.Open, FileAccess.Read))
+            {
+                var main = package.GetRelationshipsByType("http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument");
+                var part = package.GetPart(System.IO.Packaging.PackUriHelper.ResolvePartUri(new Uri("/", UriKind.Relative), System.Linq.Enumerable.Single(main).TargetUri));
+                Assert.Equal("application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml", part.ContentType);
+                Assert.Contains("Correct", System.Xml.Linq.XDocument.Load(part.GetStream()).Root.Value);
+            }
+        }
     }
 }
