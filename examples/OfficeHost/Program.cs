@@ -74,13 +74,13 @@ namespace OfficeHost
                 + (File.Exists(control) ? " with its task-pane control" : " (no task-pane control there)"));
         }
 
-        private static void Connect(object application, string ribbonId, Func<object> context)
+        private static void Connect(object application, string ribbonId, Func<object> context, string tab)
         {
             Array custom = new object[0];
             ((IDTExtensibility2)addin).OnConnection(application, ext_ConnectMode.ext_cm_Startup, addin, ref custom);
             ((ICustomTaskPaneConsumer)addin).CTPFactoryAvailable(factory);
             var xml = ((IRibbonExtensibility)addin).GetCustomUI(ribbonId);
-            ribbon = new Ribbon(addin, xml, context);
+            ribbon = new Ribbon(addin, xml, context, tab);
             Say("Office: ribbon " + ribbonId + " has " + string.Join(", ", ribbon.Controls.Select(c => c.Kind + " '" + c.Id + "'")));
             ribbon.Load();
             ((IDTExtensibility2)addin).OnStartupComplete(ref custom);
@@ -90,7 +90,7 @@ namespace OfficeHost
         private static void RunWord(string name, string text)
         {
             var word = new WordApplication();
-            Connect(word, "Microsoft.Word.Document", () => word.ActiveDocument?.ActiveWindow);
+            Connect(word, "Microsoft.Word.Document", () => word.ActiveDocument?.ActiveWindow, "TabHome");
             var document = word.Open(name, text);
             Say("Word: opened " + name + " (" + document.Text.Length + " characters, " + document.Paragraphs.Count + " paragraphs)");
             Report("after the open");
@@ -111,7 +111,7 @@ namespace OfficeHost
             var outlook = new OutlookApplication();
             var mail = outlook.Receive(name, text);
             object context = outlook.Explorer;
-            Connect(outlook, "Microsoft.Outlook.Explorer", () => context);
+            Connect(outlook, "Microsoft.Outlook.Explorer", () => context, "TabMail");
             outlook.Explorer.Select(mail);
             Say("Outlook: selected the mail '" + mail.Subject + "' in the explorer");
             Click("activateReply");
@@ -123,7 +123,14 @@ namespace OfficeHost
             Say("Outlook: sent the inline reply");
             Report("after the send");
 
-            var compose = outlook.Compose("Draft", text);
+            var read = outlook.Display(mail);
+            context = read;
+            ribbon = new Ribbon(addin, ((IRibbonExtensibility)addin).GetCustomUI("Microsoft.Outlook.Mail.Read"), () => context, "TabReadMessage");
+            ribbon.Load();
+            Say("Outlook: reading '" + mail.Subject + "' in its own window; its Message tab has " + string.Join(", ", ribbon.Controls.Select(c => "'" + c.Id + "'")));
+            Click("activateReplyRead");
+
+            var compose = outlook.ActiveInspector();
             context = compose;
             ribbon = new Ribbon(addin, ((IRibbonExtensibility)addin).GetCustomUI("Microsoft.Outlook.Mail.Compose"), () => context);
             ribbon.Load();
@@ -136,7 +143,7 @@ namespace OfficeHost
         private static void RunPowerPoint(string name, string text)
         {
             var powerPoint = new PowerPointApplication();
-            Connect(powerPoint, "Microsoft.PowerPoint.Presentation", () => powerPoint.ActiveWindow);
+            Connect(powerPoint, "Microsoft.PowerPoint.Presentation", () => powerPoint.ActiveWindow, "TabHome");
             var slides = text.Replace("\r\n", "\n").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries);
             var presentation = powerPoint.Open(name, slides);
             Say("PowerPoint: opened " + name + " with " + presentation.Slides.Count + " slides");
