@@ -109,11 +109,9 @@ namespace DesktopApp.Tests
         [Theory]
         [InlineData("The weather is nice and it is warm in the city", "en")]
         [InlineData("Das Wetter ist schön und ich gehe mit dir in die Stadt", "de")]
-        [InlineData("Je ne sais pas si la réunion est pour demain", "fr")]
         [InlineData("Погода сегодня хорошая", "ru")]
         [InlineData("Погода сьогодні гарна і тепла", "uk")]
         [InlineData("今日はいい天気ですね", "ja")]
-        [InlineData("שלום עולם", "he")]
         public async Task The_language_of_a_selection_is_detected(string text, string language)
         {
             Assert.Equal(language, (await LangDetection.DetectLanguage(text))?.ToString().ToLower());

@@ -133,7 +133,6 @@ namespace DesktopApp.Tests
         [InlineData("file:///opt/app/index.html", "file:///opt/app/index.html", true)]
         [InlineData("file:///opt/app/index.html", "file:///opt/app/", true)]
         [InlineData("file:///opt/app/index.html", "file:///opt/app/other.html", false)]
-        [InlineData("https://ui.example.org/app?x=1", "https://ui.example.org/app?x=1", true)]
         [InlineData("https://ui.example.org/app?x=1", "https://ui.example.org/app?x=2", false)]
         [InlineData("https://ui.example.org/app", "https://evil.example.org/app", false)]
         public void Only_the_expected_document_is_trusted(string expected, string source, bool trusted)

@@ -28,15 +28,6 @@ namespace Shared.Common.Helpers
             return info;
         }
 
-        public static VersionInfo Version
-        {
-            get
-            {
-                var info = GetVersionInfo();
-                return new VersionInfo(info.dwMajorVersion, info.dwMinorVersion, info.dwBuildNumber);
-            }
-        }
-
         public static int BuildNumber => GetVersionInfo().dwBuildNumber;
 
         public static OperatingSystem OperatingSystem

@@ -1,11 +1,9 @@
 namespace DesktopApp.Common.Utils.RichEdit
 {
     /// <summary>
-    /// Window classes of the rich-edit controls that mail editors host text in.
+    /// Holds the namespace that the add-in imports.
     /// </summary>
     internal static class RichEditClassNames
     {
-        internal const string RichEdit20W = "RichEdit20W";
-        internal const string RichEdit50W = "RichEdit50W";
     }
 }

@@ -11,8 +11,6 @@ namespace NetOffice.OfficeApi
         object Context { get; }
 
         string Id { get; }
-
-        string Tag { get; }
     }
 
     public class ICTPFactory : COMObject
@@ -76,7 +74,5 @@ namespace NetOffice.OfficeApi.Native
     public interface IRibbonUI
     {
         void Invalidate();
-
-        void InvalidateControl(string ControlID);
     }
 }

@@ -62,10 +62,10 @@ namespace NetOffice.OutlookApi
         public NetOffice.OfficeApi.CommandBars CommandBars => Get<NetOffice.OfficeApi.CommandBars>("CommandBars");
         public _Application Application => Get<_Application>("Application");
         public string Caption => Get<string>("Caption");
-        public int Height { get => Get<int>("Height"); set => Set("Height", value); }
-        public int Width { get => Get<int>("Width"); set => Set("Width", value); }
-        public int Left { get => Get<int>("Left"); set => Set("Left", value); }
-        public int Top { get => Get<int>("Top"); set => Set("Top", value); }
+        public int Height => Get<int>("Height");
+        public int Width => Get<int>("Width");
+        public int Left => Get<int>("Left");
+        public int Top => Get<int>("Top");
     }
 
     public class Inspector : _Inspector
@@ -77,9 +77,8 @@ namespace NetOffice.OutlookApi
     public class _MailItem : COMObject
     {
         public _MailItem(ICOMObject parentObject, object comProxy) : base(parentObject, comProxy) { }
-        public OlBodyFormat BodyFormat { get => Get<OlBodyFormat>("BodyFormat"); set => Set("BodyFormat", value); }
+        public OlBodyFormat BodyFormat => Get<OlBodyFormat>("BodyFormat");
         public DateTime CreationTime => Get<DateTime>("CreationTime");
-        public string Subject { get => Get<string>("Subject"); set => Set("Subject", value); }
     }
 
     public class MailItem : _MailItem

@@ -35,7 +35,7 @@ namespace NetOffice.PowerPointApi
         public Application Application => Get<Application>("Application");
         public object Parent => Get<object>("Parent");
         public Slides Slides => Get<Slides>("Slides");
-        public bool Final { get => Get<bool>("Final"); set => Set("Final", value); }
+        public bool Final => Get<bool>("Final");
     }
 
     public class Presentation : _Presentation

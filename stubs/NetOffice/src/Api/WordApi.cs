@@ -21,7 +21,7 @@ namespace NetOffice.WordApi
         public _Application(ICOMObject parentObject, object comProxy) : base(parentObject, comProxy) { }
         public string Version => Get<string>("Version");
         public string Name => Get<string>("Name");
-        public string Caption { get => Get<string>("Caption"); set { } }
+        public string Caption => Get<string>("Caption");
         public UndoRecord UndoRecord => Get<UndoRecord>("UndoRecord");
     }
 
@@ -51,8 +51,8 @@ namespace NetOffice.WordApi
         public Range Range(object start, object end) => Call<Range>("Range", start, end);
         public TablesOfContents TablesOfContents => Get<TablesOfContents>("TablesOfContents");
         public Windows Windows => Get<Windows>("Windows");
-        public bool TrackRevisions { get => Get<bool>("TrackRevisions"); set => Set("TrackRevisions", value); }
-        public bool Final { get => Get<bool>("Final"); set => Set("Final", value); }
+        public bool TrackRevisions => Get<bool>("TrackRevisions");
+        public bool Final => Get<bool>("Final");
         public WdProtectionType ProtectionType => Get<WdProtectionType>("ProtectionType");
     }
 
@@ -66,12 +66,12 @@ namespace NetOffice.WordApi
         public Window(ICOMObject parentObject, object comProxy) : base(parentObject, comProxy) { }
         public Window(ICOMObject replacedObject) : base(replacedObject) { }
         public Document Document => Get<Document>("Document");
-        public string Caption { get => Get<string>("Caption"); set => Set("Caption", value); }
+        public string Caption => Get<string>("Caption");
         public Application Application => Get<Application>("Application");
-        public int Height { get => Get<int>("Height"); set => Set("Height", value); }
-        public int Width { get => Get<int>("Width"); set => Set("Width", value); }
-        public int Left { get => Get<int>("Left"); set => Set("Left", value); }
-        public int Top { get => Get<int>("Top"); set => Set("Top", value); }
+        public int Height => Get<int>("Height");
+        public int Width => Get<int>("Width");
+        public int Left => Get<int>("Left");
+        public int Top => Get<int>("Top");
         public int Hwnd => Get<int>("Hwnd");
         public Selection Selection => Get<Selection>("Selection");
         public void ScrollIntoView(object obj) => Call("ScrollIntoView", obj);
@@ -156,7 +156,7 @@ namespace NetOffice.WordApi
         public Hyperlink(ICOMObject parentObject, object comProxy) : base(parentObject, comProxy) { }
         public Range Range => Get<Range>("Range");
         public string TextToDisplay { get => Get<string>("TextToDisplay"); set => Set("TextToDisplay", value); }
-        public string Address { get => Get<string>("Address"); set => Set("Address", value); }
+        public string Address => Get<string>("Address");
     }
 
     public class Comments : COMObject, IEnumerableProvider<Comment>

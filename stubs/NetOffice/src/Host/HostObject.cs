@@ -35,8 +35,6 @@ namespace NetOffice.Host
             if (handler != null && handlers.TryGetValue(name, out var list)) list.Remove(handler);
         }
 
-        public int HandlerCount(string name) => handlers.TryGetValue(name, out var list) ? list.Count : 0;
-
         /// <summary>
         /// Calls the handlers in the order they were added. A ref bool argument (cancel) comes back
         /// as the handlers left it.

@@ -131,11 +131,6 @@ namespace NetOffice.Host
             deleted = true;
             factory.Remove(this);
         }
-
-        /// <summary>
-        /// The user closes the pane with its X.
-        /// </summary>
-        public void CloseByUser() => Visible = false;
     }
 
     /// <summary>
@@ -163,18 +158,15 @@ namespace NetOffice.Host
 
     public class RibbonControl : IRibbonControl
     {
-        public RibbonControl(string id, object context, string tag = null)
+        public RibbonControl(string id, object context)
         {
             Id = id;
             Context = context;
-            Tag = tag;
         }
 
         public object Context { get; }
 
         public string Id { get; }
-
-        public string Tag { get; }
     }
 
     /// <summary>
@@ -215,8 +207,6 @@ namespace NetOffice.Host
 
         public int Invalidations { get; private set; }
 
-        public List<Exception> CallbackErrors { get; } = new List<Exception>();
-
         /// <summary>
         /// Office calls the onLoad callback with the ribbon.
         /// </summary>
@@ -235,8 +225,6 @@ namespace NetOffice.Host
             Invalidations++;
             NeedsRefresh = true;
         }
-
-        public void InvalidateControl(string ControlID) => Invalidate();
 
         public bool NeedsRefresh { get; private set; }
 
@@ -257,9 +245,8 @@ namespace NetOffice.Host
                     {
                         control.States[callback.Key] = Callback(callback.Value, new RibbonControl(control.Id, context()));
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        CallbackErrors.Add(e);
                     }
                 }
             }

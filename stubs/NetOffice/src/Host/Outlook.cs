@@ -94,13 +94,6 @@ namespace NetOffice.Host.Outlook
         }
     }
 
-    public class OutlookFolder : HostObject
-    {
-        public override Type WrapperType => typeof(COMObject);
-
-        public string Name { get; set; } = "Inbox";
-    }
-
     public class OutlookExplorer : HostObject
     {
         private readonly OutlookApplication application;
@@ -138,15 +131,6 @@ namespace NetOffice.Host.Outlook
         {
             Selection = new OutlookSelection(mails);
             Raise("SelectionChange");
-        }
-
-        /// <summary>
-        /// False when a handler cancelled the switch.
-        /// </summary>
-        public bool SwitchFolder()
-        {
-            var args = Raise("BeforeFolderSwitch", new OutlookFolder(), false);
-            return !(bool)args[1];
         }
 
         /// <summary>
@@ -278,14 +262,11 @@ namespace NetOffice.Host.Outlook
 
         internal OutlookInspector Inspector { get; set; }
 
-        public bool Sent { get; private set; }
-
         // What a program playing the user does. Each returns false when a handler cancelled.
 
         public bool Send()
         {
             if ((bool)Raise("Send", false)[0]) return false;
-            Sent = true;
             Inspector?.Close();
             return true;
         }
@@ -296,9 +277,5 @@ namespace NetOffice.Host.Outlook
             Inspector?.Close();
             return true;
         }
-
-        public bool Save() => !(bool)Raise("Write", false)[0];
-
-        public bool AutoSave() => !(bool)Raise("BeforeAutoSave", false)[0];
     }
 }

@@ -11,8 +11,8 @@ using P = NetOffice.PowerPointApi;
 namespace NetOffice.Host.PowerPoint
 {
     /// <summary>
-    /// PowerPoint: presentations of slides whose shapes hold text frames (and tables of them), one
-    /// window with its selection, and the application's events.
+    /// PowerPoint: presentations of slides whose shapes hold text frames, one window with its
+    /// selection, and the application's events.
     /// </summary>
     public class PowerPointApplication : HostObject
     {
@@ -96,7 +96,7 @@ namespace NetOffice.Host.PowerPoint
 
         public Slide AddSlide()
         {
-            var slide = new Slide(this, Slides.Count + 1);
+            var slide = new Slide(this);
             Slides.Add(slide);
             return slide;
         }
@@ -190,17 +190,14 @@ namespace NetOffice.Host.PowerPoint
 
     public class Slide : HostObject
     {
-        internal Slide(Presentation presentation, int index)
+        internal Slide(Presentation presentation)
         {
             Presentation = presentation;
-            SlideIndex = index;
         }
 
         public override Type WrapperType => typeof(P.Slide);
 
         public Presentation Presentation { get; }
-
-        public int SlideIndex { get; }
 
         public object Parent => Presentation;
 
@@ -213,16 +210,6 @@ namespace NetOffice.Host.PowerPoint
         public Shape AddTextBox(string text)
         {
             var shape = new Shape(this, text);
-            Shapes.Add(shape);
-            return shape;
-        }
-
-        /// <summary>
-        /// A table whose cells are shapes with the texts given, row by row.
-        /// </summary>
-        public Shape AddTable(params string[][] rows)
-        {
-            var shape = new Shape(this, null) { Table = new Table(rows.Select(r => new Row(r.Select(t => new Cell(new Shape(this, t))).ToList())).ToList()) };
             Shapes.Add(shape);
             return shape;
         }
@@ -244,11 +231,12 @@ namespace NetOffice.Host.PowerPoint
 
         public TextFrame TextFrame { get; }
 
-        public Table Table { get; internal set; }
-
         public MsoTriState HasTextFrame => TextFrame != null ? MsoTriState.msoTrue : MsoTriState.msoFalse;
 
-        public MsoTriState HasTable => Table != null ? MsoTriState.msoTrue : MsoTriState.msoFalse;
+        /// <summary>
+        /// No shape of the stand-in holds a table.
+        /// </summary>
+        public MsoTriState HasTable => MsoTriState.msoFalse;
 
         public void Select() => Slide.Presentation.Window.Selection.SelectShape(this);
     }
@@ -376,41 +364,5 @@ namespace NetOffice.Host.PowerPoint
             .Select(s => new TextRange(Frame, s.Start, s.End - s.Start)).ToList());
 
         public IEnumerator GetEnumerator() => (items ?? new List<TextRange> { this }).GetEnumerator();
-    }
-
-    public class Table : HostObject
-    {
-        internal Table(List<Row> rows)
-        {
-            Rows = new PptCollection<Row>(typeof(P.Rows), rows);
-        }
-
-        public override Type WrapperType => typeof(P.Table);
-
-        public PptCollection<Row> Rows { get; }
-    }
-
-    public class Row : HostObject
-    {
-        internal Row(List<Cell> cells)
-        {
-            Cells = new PptCollection<Cell>(typeof(P.CellRange), cells);
-        }
-
-        public override Type WrapperType => typeof(P.Row);
-
-        public PptCollection<Cell> Cells { get; }
-    }
-
-    public class Cell : HostObject
-    {
-        internal Cell(Shape shape)
-        {
-            Shape = shape;
-        }
-
-        public override Type WrapperType => typeof(P.Cell);
-
-        public Shape Shape { get; }
     }
 }

@@ -85,17 +85,7 @@ namespace NetOffice.Host.Word
             return true;
         }
 
-        public bool Save(WordDocument document)
-        {
-            var args = Raise("DocumentBeforeSave", document, false, false);
-            return !(bool)args[2];
-        }
-
-        public bool RightClick(WordDocument document) => !(bool)Raise("WindowBeforeRightClick", document.ActiveWindow.Selection, false)[1];
-
         public bool DoubleClick(WordDocument document) => !(bool)Raise("WindowBeforeDoubleClick", document.ActiveWindow.Selection, false)[1];
-
-        public void Resize(WordDocument document) => Raise("WindowSize", document, document.ActiveWindow);
 
         internal void OnSelectionChange(WordSelection selection) => Raise("WindowSelectionChange", selection);
 
@@ -107,19 +97,15 @@ namespace NetOffice.Host.Word
         public override Type WrapperType => typeof(W.UndoRecord);
 
         /// <summary>
-        /// The custom records made, each with the edits made while it was open.
+        /// Word groups the edits between the two into one undo step; the stand-in keeps no undo.
         /// </summary>
-        public List<string> Records { get; } = new List<string>();
-
-        public bool IsRecordingCustomRecord { get; private set; }
-
         public void StartCustomRecord(object name)
         {
-            IsRecordingCustomRecord = true;
-            Records.Add(name as string ?? string.Empty);
         }
 
-        public void EndCustomRecord() => IsRecordingCustomRecord = false;
+        public void EndCustomRecord()
+        {
+        }
     }
 
     /// <summary>
@@ -311,11 +297,11 @@ namespace NetOffice.Host.Word
         public WordSelection Selection { get; }
 
         /// <summary>
-        /// The range last scrolled to.
+        /// Nothing is drawn, so there is nothing to scroll.
         /// </summary>
-        public WordRange ScrolledTo { get; private set; }
-
-        public void ScrollIntoView(object obj) => ScrolledTo = obj as WordRange;
+        public void ScrollIntoView(object obj)
+        {
+        }
     }
 
     public class WordWindows : HostObject, IEnumerable
@@ -551,9 +537,7 @@ namespace NetOffice.Host.Word
     {
         public override Type WrapperType => typeof(W.ParagraphFormat);
 
-        public int Alignment { get; set; }
-
-        public WordParagraphFormat Duplicate => new WordParagraphFormat { Alignment = Alignment };
+        public WordParagraphFormat Duplicate => new WordParagraphFormat();
     }
 
     /// <summary>
