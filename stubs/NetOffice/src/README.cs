@@ -9,7 +9,7 @@
 //                      explorers, inspectors and mail items edited through Word documents; PowerPoint
 //                      presentations, slides, shapes and text; the custom-task-pane factory, command
 //                      bars and the ribbon. A program playing Office (examples/OfficeHost, tests)
-//                      drives it: open, type, select, activate, close.
+//                      drives it: open, select, activate, close.
 //   NetOffice.*Api     the wrappers the add-in sees. As NetOffice does over IDispatch, a wrapper
 //                      forwards each member by name to the host object it wraps, so a wrapper of one
 //                      kind over another object works the way late binding does. Events belong to the

@@ -75,8 +75,6 @@ namespace NetOffice.Host.Outlook
             if (ActiveInspectorWindow == inspector) ActiveInspectorWindow = null;
         }
 
-        public void Quit() => Raise("Quit");
-
         /// <summary>
         /// A reply's body: the new text, then the original below a divider line (plain text) or in
         /// an HTML block (HTML and rich text).

@@ -85,8 +85,6 @@ namespace NetOffice.Host.Word
             return true;
         }
 
-        public bool DoubleClick(WordDocument document) => !(bool)Raise("WindowBeforeDoubleClick", document.ActiveWindow.Selection, false)[1];
-
         internal void OnSelectionChange(WordSelection selection) => Raise("WindowSelectionChange", selection);
 
         internal void OnDocumentChange() => Raise("DocumentChange");
@@ -171,8 +169,6 @@ namespace NetOffice.Host.Word
         }
 
         // What a program playing the user does.
-
-        public void Type(int position, string typed) => Replace(position, position, typed);
 
         public void Select(int start, int end) => ActiveWindow.Selection.SetRange(start, end, true);
 
