@@ -149,9 +149,14 @@ namespace OfficeHost
             Say("PowerPoint: opened " + name + " with " + presentation.Slides.Count + " slides");
             Report("after the open");
             Click("open");
-            var frame = ((Slide)presentation.Slides.Item(1)).Shapes.Cast<Shape>().First(s => s.TextFrame != null).TextFrame;
-            frame.Select(0, Math.Min(10, frame.Text.Length));
-            Say("PowerPoint: selected '" + frame.Text.Substring(0, Math.Min(10, frame.Text.Length)) + "' on slide 1");
+            if (presentation.Slides.Count == 0)
+                Say("PowerPoint: no slide to select text on");
+            else
+            {
+                var frame = ((Slide)presentation.Slides.Item(1)).Shapes.Cast<Shape>().First(s => s.TextFrame != null).TextFrame;
+                frame.Select(0, Math.Min(10, frame.Text.Length));
+                Say("PowerPoint: selected '" + frame.Text.Substring(0, Math.Min(10, frame.Text.Length)) + "' on slide 1");
+            }
             Click("listen");
             powerPoint.Close(presentation);
             Say("PowerPoint: closed " + name);
