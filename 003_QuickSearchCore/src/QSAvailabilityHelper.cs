@@ -80,9 +80,7 @@ namespace QuickSearchCore
 
             if (mode == QuickSearchModeEnum.DisabledForever)
             {
-                // The duplicate check looks at the app name even when the domain is what gets
-                // added.
-                if (_excludedApps.Contains(app))
+                if (_excludedApps.Contains(appOrDomain))
                 {
                     return;
                 }

@@ -36,13 +36,13 @@ namespace WebView2Host
         private bool _disposed;
         private WebView2Host.NativeBridge.NativeBridgeEndpoint _bridge;
         /// <summary>
-        /// Stays false until the first accepted navigation of a view; later navigations then
-        /// replace the bridge so a new document never inherits the previous document's endpoint.
+        /// Stays false until the first document of a view loads; later documents then replace
+        /// the bridge so a new document never inherits the previous document's endpoint.
         /// </summary>
         private bool _documentStarted;
         /// <summary>
-        /// Set only by ContentLoading for a trusted source and cleared on every accepted
-        /// navigation, so messages sent between navigation start and content load are dropped.
+        /// Set only by ContentLoading, for the document being loaded, so messages from a document
+        /// that is not trusted are dropped.
         /// </summary>
         private bool _trustedDocumentLoaded;
 
@@ -566,18 +566,6 @@ namespace WebView2Host
             finally
             {
                 args.Cancel = navigationArgs.Cancel;
-
-                if (!args.Cancel && _options.ConfigureNativeBridge != null)
-                {
-                    // Each accepted navigation loses trust until ContentLoading confirms the new
-                    // source.
-                    _trustedDocumentLoaded = false;
-                    if (_documentStarted)
-                    {
-                        CreateNativeBridge(View);
-                    }
-                    _documentStarted = true;
-                }
             }
         }
 
@@ -586,6 +574,17 @@ namespace WebView2Host
             if (!IsCurrentCore(sender))
             {
                 return;
+            }
+
+            if (_options.ConfigureNativeBridge != null)
+            {
+                // Only a document that really loads replaces the bridge and the trust; a
+                // navigation that ends in a download, no content or a failure keeps the page's own.
+                if (_documentStarted)
+                {
+                    CreateNativeBridge(View);
+                }
+                _documentStarted = true;
             }
 
             // The core's current source is used here rather than the navigation URI, so trust

@@ -121,7 +121,7 @@ namespace QuickSearchUI
             // known only once the window is on screen.
             var placement = _windowPlacementService.GetPlacementInfo(this, Handle);
 
-            var width = Convert.ToInt32(Width * placement.DpiScaleY);
+            var width = Convert.ToInt32(Width * placement.DpiScaleX);
             var height = Convert.ToInt32(Height * placement.DpiScaleY);
 
             var monitorX = Convert.ToInt32(_qsData.LastSelectionLeft - 15);
@@ -150,7 +150,7 @@ namespace QuickSearchUI
             var placement = _windowPlacementService.GetPlacementInfo(this, Handle);
             if (Left < placement.WorkingAreaLeft / placement.DpiScaleX)
             {
-                Left = placement.WorkingAreaLeft;
+                Left = placement.WorkingAreaLeft / placement.DpiScaleX;
             }
 
             if (Left + Width > placement.WorkingAreaRight / placement.DpiScaleX)

@@ -373,7 +373,7 @@ namespace QuickSearchUI
             var placement = WindowPlacementService.GetPlacementInfo(this, Handle);
             if (Left < placement.WorkingAreaLeft / placement.DpiScaleX)
             {
-                Left = placement.WorkingAreaLeft;
+                Left = placement.WorkingAreaLeft / placement.DpiScaleX;
             }
 
             if (Left + Width > placement.WorkingAreaRight / placement.DpiScaleX)
@@ -383,7 +383,7 @@ namespace QuickSearchUI
 
             if (Top < placement.WorkingAreaTop / placement.DpiScaleY)
             {
-                Top = (qsData.LastSelectionTop + qsData.FirstSelectionHeight) / placement.DpiScaleY + Height + 12;
+                Top = (qsData.LastSelectionTop + qsData.LastSelectionHeight - 12) / placement.DpiScaleY;
             }
 
             if (Top + Height > placement.WorkingAreaBottom / placement.DpiScaleY)

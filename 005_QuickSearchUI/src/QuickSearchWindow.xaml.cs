@@ -355,10 +355,10 @@ namespace QuickSearchUI
 
             var placementInfo = WindowPlacementService.GetPlacementInfo(this, Handle);
 
-            // Both dimensions use the vertical DPI scale. For example, at scaling 1.0 and DPI
-            // scale 1.5 the width is (450 + 30) * 1.5 = 720 and the height is (229 + 26) * 1.5 =
-            // 382.5, which rounds to 382.
-            var qs_width = Convert.ToInt32(QuickSearchDefaultWidth * placementInfo.DpiScaleY);
+            // Each dimension uses its own DPI scale. For example, at scaling 1.0 and DPI scale 1.5
+            // the width is (450 + 30) * 1.5 = 720 and the height is (229 + 26) * 1.5 = 382.5,
+            // which rounds to 382.
+            var qs_width = Convert.ToInt32(QuickSearchDefaultWidth * placementInfo.DpiScaleX);
             var qs_height = Convert.ToInt32(QuickSearchDefaultHeight * placementInfo.DpiScaleY);
 
             // Places the pop-up 15 pixels left of the selection and 15 pixels above its bottom
@@ -420,7 +420,7 @@ namespace QuickSearchUI
             // comparing.
             if (Left < placementInfo.WorkingAreaLeft / placementInfo.DpiScaleX)
             {
-                Left = placementInfo.WorkingAreaLeft;
+                Left = placementInfo.WorkingAreaLeft / placementInfo.DpiScaleX;
             }
             if (Left + Width > placementInfo.WorkingAreaRight / placementInfo.DpiScaleX)
             {
@@ -452,9 +452,9 @@ namespace QuickSearchUI
                 > placementInfo.WorkingAreaBottom)
             {
                 top = _qsData.FirstSelectionTop - (int)((QuickSearchWindowMinHeight - 10) * placementInfo.DpiScaleY);
-                if (Top < 0)
+                if (top < 0)
                 {
-                    Top = 0;
+                    top = 0;
                 }
             }
 

@@ -123,6 +123,14 @@ namespace DesktopApp.Tests
             var outlook = new OutlookApplication();
             var mail = outlook.Receive("Report", "The report is ready.");
             object context = outlook.Explorer;
+            // Another handler, ahead of the add-in's, refuses the first send.
+            NetOffice.OutlookApi.MailItem item = null;
+            NetOffice.OutlookApi.MailItem_SendEventHandler refuse = (ref bool cancel) => cancel = true;
+            new NetOffice.OutlookApi.Explorer(null, outlook.Explorer).InlineResponseEvent += reply =>
+            {
+                item = new NetOffice.OutlookApi.MailItem(null, reply);
+                item.SendEvent += refuse;
+            };
             using (var run = new OfficeRun(outlook, "Microsoft.Outlook.Explorer", () => context))
             {
                 outlook.Explorer.Select(mail);
@@ -142,6 +150,9 @@ namespace DesktopApp.Tests
 
                 var control = run.Control;
                 outlook.Explorer.EndInlineResponse(send: true);
+                Assert.False(control.Disposed);
+                item.SendEvent -= refuse;
+                outlook.Explorer.EndInlineResponse(send: true);
                 Assert.True(control.Disposed);
                 Assert.Empty(run.Factory.Panes);
             }
@@ -152,6 +163,10 @@ namespace DesktopApp.Tests
         {
             var outlook = new OutlookApplication();
             var draft = outlook.Compose("Draft", "Hello all.", NetOffice.OutlookApi.Enums.OlBodyFormat.olFormatPlain);
+            // Another handler, ahead of the add-in's, refuses the first close.
+            var item = new NetOffice.OutlookApi.MailItem(null, draft.CurrentItem);
+            NetOffice.OutlookApi.MailItem_CloseEventHandler refuse = (ref bool cancel) => cancel = true;
+            item.CloseEvent += refuse;
             using (var run = new OfficeRun(outlook, "Microsoft.Outlook.Mail.Compose", () => draft))
             {
                 run.Ribbon.Click("correct");
@@ -162,6 +177,9 @@ namespace DesktopApp.Tests
                 Assert.Equal(DesktopApp.OfficeAddin.Helpers.DocumentEndSearchType.Regex, run.Control.Window.DocumentEndSearchType);
 
                 var control = run.Control;
+                Assert.False(draft.CurrentItem.Close());
+                Assert.False(control.Disposed);
+                item.CloseEvent -= refuse;
                 Assert.True(draft.CurrentItem.Close());
                 Assert.True(control.Disposed);
             }

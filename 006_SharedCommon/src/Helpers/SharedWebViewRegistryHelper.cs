@@ -24,6 +24,7 @@ namespace Shared.Common.Helpers
                     return null;
             }
             object value = pvKey.GetValue("pv");
+            pvKey.Dispose();
             if (value != null)
                 return value.ToString();
             return null;

@@ -87,13 +87,14 @@ namespace DesktopApp
             {
                 CTS.Cancel();
                 Services.Updater.Instance.Stop().ConfigureAwait(false);
-                App.Current.HotKeyManager.UnHook();
+                App.Current.HotKeyManager?.UnHook();
                 Logger.Log(LogLevel.Debug, "== Exit ======================");
-                base.OnExit(e);
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Error(ex);
             }
+            base.OnExit(e);
         }
 
 
@@ -283,7 +284,7 @@ namespace DesktopApp
         private void ApplyAuthToken(AuthReceivedArgs args)
         {
             int timeout = 0;
-            while (AuthReceived == null || (DesktopApp.MainWindow.Instance?.WebViewScriptsInjected == false && timeout < 60))
+            while ((AuthReceived == null || DesktopApp.MainWindow.Instance?.WebViewScriptsInjected == false) && timeout < 60)
             {
                 Thread.Sleep(1000);
                 timeout++;

@@ -599,6 +599,9 @@ namespace DesktopApp
             }
             var iconInfo = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Resources/Application.ico", UriKind.Absolute))
                 ?? throw new InvalidOperationException("Embedded application icon was not found.");
+            // The icon and menu being replaced are released once the new ones are in place.
+            var oldIcon = notifyIcon.Icon;
+            var oldMenu = notifyIcon.ContextMenu;
             // The clone is assigned before the source icon and its stream-backed data are disposed
             // at the end of the using block.
             using (var sourceIcon = new Icon(iconInfo.Stream))
@@ -606,6 +609,8 @@ namespace DesktopApp
                 notifyIcon.Icon = (Icon)sourceIcon.Clone();
             }
             notifyIcon.ContextMenu = new System.Windows.Forms.ContextMenu(new System.Windows.Forms.MenuItem[] { menuOpen, menuExit });
+            oldIcon?.Dispose();
+            oldMenu?.Dispose();
             notifyIcon.Text = LocalizationStrings.AppTitle;
         }
 
@@ -1111,6 +1116,7 @@ namespace DesktopApp
 
         private async Task OnException(Exception ex)
         {
+            Logger.Error(ex);
         }
 
         public async Task AppActivate(bool byHotKey)

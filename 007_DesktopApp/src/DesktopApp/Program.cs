@@ -22,14 +22,14 @@ namespace DesktopApp
                 app.InitializeComponent();
                 app.ProcessCommandLineArgs(args);
                 app.Run();
+                // Cleanup releases the single-instance registration so the restarted process can
+                // take it over.
+                SingleInstance<DesktopApp.App>.Cleanup();
                 if (app.ToRestart)
                 {
                     // Restart launches a new process while this one is still running.
                     Application.Restart();
                 }
-                // Cleanup releases the single-instance registration so the restarted process can
-                // take it over.
-                SingleInstance<DesktopApp.App>.Cleanup();
             }
         }
 

@@ -1027,7 +1027,7 @@ namespace DesktopApp.OfficeAddin
             if (hostApplicationEvents.Host.Value.ApplicationType == OfficeApplicationType.Word)
             {
                 var pWindow = new NetOffice.WordApi.Window(document.AsWordDocument.ActiveWindow);
-                var wordWindow = new WordWindow(pWindow);
+                var wordWindow = new WordWindow(pWindow, DesktopDPI);
                 documentWindows[document.COMObject] = wordWindow;
                 return wordWindow;
             }
@@ -1076,7 +1076,7 @@ namespace DesktopApp.OfficeAddin
                     if (!documentWindows.TryGetValue(doc.UnderlyingObject, out officeWindow))
                     {
 
-                        officeWindow = new WordWindow(selectedWindow);
+                        officeWindow = new WordWindow(selectedWindow, DesktopDPI);
                         documentWindows[doc.UnderlyingObject] = officeWindow;
                     }
                 }

@@ -18,7 +18,7 @@ namespace DesktopApp.OfficeAddin
         public OfficeDocument(Document doc)
         {
             UnderlyingObject = doc;
-            COMObject = doc.UnderlyingObject;
+            COMObject = doc?.UnderlyingObject;
         }
 
         public OfficeDocument(Presentation doc)

@@ -205,9 +205,9 @@ namespace DesktopApp.OfficeAddin {
             Unsubscribe();
 
             explorer.Dispose();
-            mailItem.Dispose();
+            mailItem?.Dispose();
             Document.Dispose();
-            word.Dispose();
+            word?.Dispose();
         }
 
         #endregion Public Methods
@@ -256,10 +256,12 @@ namespace DesktopApp.OfficeAddin {
         }
 
         /// <summary>
-        /// Unsubscribes before notifying, so a close that ends in a cancel still leaves this object
-        /// deaf to later events.
+        /// A close that an earlier handler cancelled leaves the reply open, so nothing is reported
+        /// and the events stay hooked. Otherwise unsubscribes before notifying.
         /// </summary>
         private void mailItem_CloseEvent(ref bool cancel) {
+            if (cancel)
+                return;
             Unsubscribe();
 
             if (Document != null) {

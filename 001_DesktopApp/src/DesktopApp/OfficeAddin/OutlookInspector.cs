@@ -101,16 +101,16 @@ namespace DesktopApp.OfficeAddin {
             this.inspector = new NetOffice.OutlookApi.Inspector(inspector);
             this.documentEventsHandlerProcessor = documentEventsHandlerProcessor;
 
-            // The Word document is fetched again on each access. Below, it is read both here and
-            // for the Application.
+            // The Word document is fetched once; the handlers below use this wrapper of it.
             Document = new OfficeDocument(WordDocument);
             addToCache(this);
 
-            // Throws when WordDocument is null, because the cast yields null and then Application
-            // is dereferenced.
-            word = ((NetOffice.WordApi._Document)WordDocument).Application;
-            word.WindowSelectionChangeEvent += word_WindowSelectionChangeEvent;
-            word.WindowBeforeRightClickEvent += word_WindowBeforeRightClickEvent;
+            // No Word editor, no Word application and no Word events.
+            word = ((NetOffice.WordApi._Document)Document.AsWordDocument)?.Application;
+            if (word != null) {
+                word.WindowSelectionChangeEvent += word_WindowSelectionChangeEvent;
+                word.WindowBeforeRightClickEvent += word_WindowBeforeRightClickEvent;
+            }
 
             mailItem = inspector.CurrentItem as MailItem;
             if (mailItem != null) {
@@ -120,7 +120,7 @@ namespace DesktopApp.OfficeAddin {
                 mailItem.BeforeAutoSaveEvent += mailItem_BeforeAutoSaveEvent;
             }
 
-            NetOffice.WordApi.Document doc = WordDocument;
+            NetOffice.WordApi.Document doc = Document.AsWordDocument;
             if (doc != null) { documentEventsHandlerProcessor.WordDocumentOpen(doc); }
         }
 
@@ -129,11 +129,14 @@ namespace DesktopApp.OfficeAddin {
         #region Public Methods
 
         /// <summary>
-        /// Removes this inspector's handlers only; other compose windows keep theirs.
+        /// Removes this inspector's handlers only; other compose windows keep theirs. Then releases
+        /// its wrappers.
         /// </summary>
         public void Dispose() {
-            word.WindowSelectionChangeEvent -= word_WindowSelectionChangeEvent;
-            word.WindowBeforeRightClickEvent -= word_WindowBeforeRightClickEvent;
+            if (word != null) {
+                word.WindowSelectionChangeEvent -= word_WindowSelectionChangeEvent;
+                word.WindowBeforeRightClickEvent -= word_WindowBeforeRightClickEvent;
+            }
 
             if (mailItem != null) {
                 mailItem.WriteEvent -= mailItem_WriteEvent;
@@ -141,6 +144,11 @@ namespace DesktopApp.OfficeAddin {
                 mailItem.CloseEvent -= mailItem_CloseEvent;
                 mailItem.BeforeAutoSaveEvent -= mailItem_BeforeAutoSaveEvent;
             }
+
+            inspector.Dispose();
+            mailItem?.Dispose();
+            Document.Dispose();
+            word?.Dispose();
         }
 
         #endregion Public Methods
@@ -148,7 +156,7 @@ namespace DesktopApp.OfficeAddin {
         #region Private Methods
 
         private void mailItem_BeforeAutoSaveEvent(ref bool Cancel) {
-            var doc = WordDocument;
+            var doc = Document.AsWordDocument;
             if (doc != null) {
                 var rtfChanged = false;
                 documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref rtfChanged, ref Cancel);
@@ -156,8 +164,8 @@ namespace DesktopApp.OfficeAddin {
         }
 
         private void mailItem_CloseEvent(ref bool cancel) {
-            var doc = WordDocument;
-            if (doc != null) {
+            var doc = Document.AsWordDocument;
+            if (doc != null && !cancel) {
                 documentEventsHandlerProcessor.WordDocumentBeforeClose(doc, ref cancel);
             }
         }
@@ -166,13 +174,13 @@ namespace DesktopApp.OfficeAddin {
         /// Sending is reported as a close, not a save.
         /// </summary>
         private void mailItem_SendEvent(ref bool cancel) {
-            var doc = WordDocument;
-            if (doc != null)
+            var doc = Document.AsWordDocument;
+            if (doc != null && !cancel)
                 documentEventsHandlerProcessor.WordDocumentBeforeClose(doc, ref cancel);
         }
 
         private void mailItem_WriteEvent(ref bool cancel) {
-            var doc = WordDocument;
+            var doc = Document.AsWordDocument;
             if (doc != null) {
                 var rtfChanged = false;
                 documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref rtfChanged, ref cancel);
@@ -181,12 +189,12 @@ namespace DesktopApp.OfficeAddin {
 
         private void word_WindowBeforeRightClickEvent(NetOffice.WordApi.Selection Sel, ref bool Cancel) {
             // Fires for any Word window, because the subscription is application-wide.
-            if (Sel.Document == WordDocument)
+            if (Sel.Document == Document.AsWordDocument)
                 documentEventsHandlerProcessor.WordWindowBeforeRightClick(Sel, ref Cancel);
         }
 
         private void word_WindowSelectionChangeEvent(NetOffice.WordApi.Selection selection) {
-            if (selection.Document == WordDocument)
+            if (selection.Document == Document.AsWordDocument)
                 documentEventsHandlerProcessor.WordWindowSelectionChange(selection);
         }
 

@@ -78,9 +78,10 @@ namespace DesktopApp.OfficeAddin
 
         #region Constructors
 
-        public WordWindow(NetOffice.WordApi.Window window)
+        public WordWindow(NetOffice.WordApi.Window window, PointF dpi)
         {
             this.window = window;
+            Dpi = dpi;
             Document = new OfficeDocument(window.Document);
         }
 

@@ -206,7 +206,7 @@ namespace DesktopApp.OfficeAddin
         public string RestoreTextFormatting(string newText)
         {
             var leadingWhitespace = RawText.Length - RawText.TrimStart(trimChars).Length;
-            var trailingWhitespace = RawText.Length - RawText.TrimEnd(trimChars).Length;
+            var trailingWhitespace = RawText.TrimStart(trimChars).Length - RawText.Trim(trimChars).Length;
 
             return RawText.Substring(0, leadingWhitespace) + newText + RawText.Substring(RawText.Length - trailingWhitespace);
         }

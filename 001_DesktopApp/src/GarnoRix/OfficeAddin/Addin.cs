@@ -1297,7 +1297,7 @@ namespace GarnoRix.OfficeAddin
                     {
                         // The window is taken from the document's ActiveWindow and cached under
                         // the document's COM object.
-                        var officeWindow = new WordWindow(new NetOffice.WordApi.Window(document.AsWordDocument.ActiveWindow));
+                        var officeWindow = new WordWindow(new NetOffice.WordApi.Window(document.AsWordDocument.ActiveWindow), DesktopDPI);
                         documentWindows[document.COMObject] = officeWindow;
                         return officeWindow;
                     }
@@ -1353,7 +1353,7 @@ namespace GarnoRix.OfficeAddin
                     // treat this as no window.
                     if (doc != null && !documentWindows.TryGetValue(doc.UnderlyingObject, out officeWindow))
                     {
-                        officeWindow = new WordWindow(win);
+                        officeWindow = new WordWindow(win, DesktopDPI);
                         documentWindows[doc.UnderlyingObject] = officeWindow;
                     }
 

@@ -85,6 +85,7 @@ namespace GarnoRix.OfficeAddin
             };
 
             this.Controls.Add(this.host);
+            this.ResumeLayout(false);
         }
 
 

@@ -159,12 +159,14 @@ namespace GarnoRix.OfficeAddin
         }
 
         /// <summary>
-        /// Cancels the shared token and disposes the wait handle and web view.
+        /// Cancels the shared token and disposes the wait handle, the message listener and the web
+        /// view.
         /// </summary>
         public void Dispose()
         {
             _cts.Cancel();
             contentReadyEvent?.Dispose();
+            _wmListener?.Dispose();
             webView?.Dispose();
         }
 
@@ -883,7 +885,7 @@ namespace GarnoRix.OfficeAddin
                 var trimmedText = txt1.TrimEnd(trimChars);
                 // Removes the length of trailing characters that are still left from the end
                 // position.
-                var offset = txt1.Length - trimmedEnd.Length;
+                var offset = txt1.Length - trimmedText.Length;
 
                 end1 -= offset;
                 txt = trimmedText;

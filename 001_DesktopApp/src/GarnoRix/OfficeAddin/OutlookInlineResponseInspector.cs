@@ -166,6 +166,13 @@ namespace GarnoRix.OfficeAddin
         
         private void mailItem_CloseEvent(ref bool cancel)
         {
+            // A close that an earlier handler cancelled leaves the reply open: nothing is
+            // reported and the events stay hooked.
+            if (cancel)
+            {
+                return;
+            }
+
             // Unhooks before notifying, so a close reached from several events (send, folder
             // switch, deactivate) is reported through the handlers only once.
             Unsubscribe();

@@ -20,10 +20,10 @@ namespace GarnoRix.OfficeAddin
     {
         private readonly Inspector inspector;
         /// <summary>
-        /// Static: Word events are hooked once per Word application and shared across all
-        /// inspectors, and only the inspector that saw a new application hooks them.
+        /// The editor's Word application. Its window events are application-wide, so each inspector
+        /// passes on only those of its own document.
         /// </summary>
-        private static Application word;
+        private readonly Application word;
         private readonly MailItem mailItem;
         private readonly IDocumentEventsHandler documentEventsHandlerProcessor;
 
@@ -47,12 +47,11 @@ namespace GarnoRix.OfficeAddin
 
             addToCache(this);
 
-            // Throws if the inspector is not a Word editor, because WordDocument returns null.
-            var wordApplication = this.WordDocument.Application;
+            // No Word editor, no Word application and no Word events.
+            this.word = this.Document.AsWordDocument?.Application;
 
-            if (wordApplication != word)
+            if (this.word != null)
             {
-                word = wordApplication;
                 word.WindowSelectionChangeEvent += this.word_WindowSelectionChangeEvent;
                 word.WindowBeforeRightClickEvent += this.word_WindowBeforeRightClickEvent;
             }
@@ -67,7 +66,7 @@ namespace GarnoRix.OfficeAddin
                 this.mailItem.BeforeAutoSaveEvent += this.mailItem_BeforeAutoSaveEvent;
             }
 
-            var doc = this.WordDocument;
+            var doc = this.Document.AsWordDocument;
 
             if (doc != null)
             {
@@ -77,10 +76,12 @@ namespace GarnoRix.OfficeAddin
 
         public void Dispose()
         {
-            // Unhooks the shared static Word application, which also removes Word events for an
-            // inspector created earlier on the same application.
-            word.WindowSelectionChangeEvent -= this.word_WindowSelectionChangeEvent;
-            word.WindowBeforeRightClickEvent -= this.word_WindowBeforeRightClickEvent;
+            // Removes this inspector's handlers only; other compose windows keep theirs.
+            if (this.word != null)
+            {
+                word.WindowSelectionChangeEvent -= this.word_WindowSelectionChangeEvent;
+                word.WindowBeforeRightClickEvent -= this.word_WindowBeforeRightClickEvent;
+            }
 
             if (this.mailItem != null)
             {
@@ -89,11 +90,16 @@ namespace GarnoRix.OfficeAddin
                 this.mailItem.CloseEvent -= this.mailItem_CloseEvent;
                 this.mailItem.BeforeAutoSaveEvent -= this.mailItem_BeforeAutoSaveEvent;
             }
+
+            this.inspector.Dispose();
+            this.mailItem?.Dispose();
+            this.Document.Dispose();
+            this.word?.Dispose();
         }
 
         private void mailItem_BeforeAutoSaveEvent(ref bool Cancel)
         {
-            var doc = this.WordDocument;
+            var doc = this.Document.AsWordDocument;
 
             if (doc != null)
             {
@@ -105,9 +111,9 @@ namespace GarnoRix.OfficeAddin
 
         private void mailItem_CloseEvent(ref bool cancel)
         {
-            var doc = this.WordDocument;
+            var doc = this.Document.AsWordDocument;
 
-            if (doc != null)
+            if (doc != null && !cancel)
             {
                 this.documentEventsHandlerProcessor.WordDocumentBeforeClose(doc, ref cancel);
             }
@@ -118,9 +124,9 @@ namespace GarnoRix.OfficeAddin
         /// </summary>
         private void mailItem_SendEvent(ref bool cancel)
         {
-            var doc = this.WordDocument;
+            var doc = this.Document.AsWordDocument;
 
-            if (doc != null)
+            if (doc != null && !cancel)
             {
                 this.documentEventsHandlerProcessor.WordDocumentBeforeClose(doc, ref cancel);
             }
@@ -128,7 +134,7 @@ namespace GarnoRix.OfficeAddin
 
         private void mailItem_WriteEvent(ref bool cancel)
         {
-            var doc = this.WordDocument;
+            var doc = this.Document.AsWordDocument;
 
             if (doc != null)
             {
@@ -140,7 +146,7 @@ namespace GarnoRix.OfficeAddin
 
         private void word_WindowBeforeRightClickEvent(Selection Sel, ref bool Cancel)
         {
-            if (this.WordDocument != null)
+            if (Sel.Document == this.Document.AsWordDocument)
             {
                 this.documentEventsHandlerProcessor.WordWindowBeforeRightClick(Sel, ref Cancel);
             }
@@ -148,7 +154,7 @@ namespace GarnoRix.OfficeAddin
 
         private void word_WindowSelectionChangeEvent(Selection selection)
         {
-            if (this.WordDocument != null)
+            if (selection.Document == this.Document.AsWordDocument)
             {
                 this.documentEventsHandlerProcessor.WordWindowSelectionChange(selection);
             }

@@ -19,9 +19,10 @@ namespace GarnoRix.OfficeAddin
         /// </summary>
         private readonly bool findHwndByCaption;
 
-        public WordWindow(Window window)
+        public WordWindow(Window window, PointF dpi)
         {
             this.window = window;
+            this.Dpi = dpi;
 
             this.Document = new OfficeDocument(window.Document);
         }
@@ -105,10 +106,6 @@ namespace GarnoRix.OfficeAddin
             get { return this.window.UnderlyingObject.GetHashCode(); }
         }
 
-        /// <summary>
-        /// Dpi is never set, so it holds the default (0,0), and every scaled value here comes out
-        /// 0.
-        /// </summary>
         public OfficeDocument Document { get; }
         public PointF Dpi { get; }
 

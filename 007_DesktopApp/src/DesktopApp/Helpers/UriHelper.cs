@@ -59,6 +59,10 @@ namespace DesktopApp.Helpers
                     // Only the message is logged. Failures never reach the caller.
                     LogManager.GetCurrentClassLogger().Error("Cannot open Url: " + e.Message);
                 }
+                finally
+                {
+                    pc.Dispose();
+                }
             });
         }
 

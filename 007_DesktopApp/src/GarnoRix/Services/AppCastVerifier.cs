@@ -8,22 +8,22 @@ namespace GarnoRix.Services
     {
         public bool HasValidKeyInformation()
         {
-            return true;
+            return false;
         }
 
         public ValidationResult VerifySignature(string signature, byte[] dataToVerify)
         {
-            return ValidationResult.Valid;
+            return ValidationResult.Invalid;
         }
 
         public ValidationResult VerifySignatureOfFile(string signature, string binaryPath)
         {
-            return ValidationResult.Valid;
+            return ValidationResult.Invalid;
         }
 
         public ValidationResult VerifySignatureOfString(string signature, string data)
         {
-            return ValidationResult.Valid;
+            return ValidationResult.Invalid;
         }
 
         public SecurityMode SecurityMode { get; set; }

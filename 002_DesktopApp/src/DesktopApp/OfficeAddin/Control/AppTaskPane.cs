@@ -120,6 +120,7 @@ namespace DesktopApp.OfficeAddin.Control
             Controls.Add(host);
 
             SizeChanged += (s, e) => { OnSizeChanged?.Invoke(); };
+            ResumeLayout(false);
         }
 
         #endregion Initialization

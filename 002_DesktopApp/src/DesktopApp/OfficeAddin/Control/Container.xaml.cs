@@ -188,6 +188,8 @@ namespace DesktopApp.OfficeAddin.Control
             _cts.Cancel();
             contentReadyEvent?.Dispose();
             contentReadyEvent = null;
+            _selectionChangedSubscription?.Dispose();
+            _wmListener?.Dispose();
             try
             {
                 _webViewHost?.Dispose();
@@ -256,15 +258,17 @@ namespace DesktopApp.OfficeAddin.Control
 
         private readonly string AppPath = AppConfig.RunAppPath;
         private Subject<bool> onSelectionChangedEventEnabled = new Subject<bool>(); 
+        private IDisposable _selectionChangedSubscription;
         private string uiLanguage { get; set; } = "en";
         
         private void InitEvents()
         {
             selectionChangedEventEnabledFlag = true;
 
+            // Re-enabled only after 500 ms without another switch, so a later disable wins.
             onSelectionChangedEventEnabled
-                .Where(x=>x)
-                .Delay(TimeSpan.FromMilliseconds(500)).Subscribe((enabled) =>
+                .Throttle(TimeSpan.FromMilliseconds(500))
+                .Where(x=>x).Subscribe((enabled) =>
             {
                 selectionChangedEventEnabledFlag = true;
             });
@@ -275,7 +279,7 @@ namespace DesktopApp.OfficeAddin.Control
                     selectionChangedEventEnabledFlag = false;
                 });
 
-            _events.WindowSelectionChanged
+            _selectionChangedSubscription = _events.WindowSelectionChanged
                 .Subscribe(async (sel) =>
                 {
                     if (selectionChangedEventEnabledFlag)
@@ -324,7 +328,6 @@ namespace DesktopApp.OfficeAddin.Control
                 {
                     BrowserExecutableFolder= sharedBrowserExecutablePath,
                     UserDataFolder = customUserDataPath,
-                    AdditionalBrowserArguments = "--disable-web-security",
                     Source = GetWebViewSource(AppConfig.RunAppPath),
                     OpenDevToolsWindow = AppConfig.OpenDevTools,
                     DisableDefaultContextMenus = true,
@@ -1183,7 +1186,7 @@ namespace DesktopApp.OfficeAddin.Control
                 contentReadyEvent?.WaitOne(contentReadyWaitMs);
                 try
                 {
-                    await this.Dispatcher.InvokeAsync(async () => await _webViewHost.PublishNativeEventAsync(
+                    await await this.Dispatcher.InvokeAsync(async () => await _webViewHost.PublishNativeEventAsync(
                             "office.startRequested",
                             new { mode = argument, addinId = appId }));
                 }
@@ -1198,6 +1201,7 @@ namespace DesktopApp.OfficeAddin.Control
 
         private async Task OnVelderixException(Exception ex)
         {
+            Logger.Error(ex);
         }
 
         private async Task VelderixSelectionChanged()
@@ -1388,6 +1392,10 @@ namespace DesktopApp.OfficeAddin.Control
                 catch (Exception ex)
                 {
                     Logger.Error("Cannot open Url: " + ex.Message);
+                }
+                finally
+                {
+                    process.Dispose();
                 }
             });
 

@@ -210,6 +210,9 @@ namespace GarnoRix.OfficeAddin.Control
             _cts.Cancel();
             contentReadyEvent?.Dispose();
             contentReadyEvent = null;
+            _onSelectionChangedEventSubscription?.Dispose();
+            _wmListener?.Dispose();
+            _synth?.Dispose();
             try
             {
                 if (webView != null)
@@ -289,11 +292,12 @@ namespace GarnoRix.OfficeAddin.Control
         {
             // master event control
             selectionChangedEventEnabledFlag = true;
-            onSelectionChangedEventEnabled.Where(x => x).Delay(TimeSpan.FromMilliseconds(500)).Subscribe(enabled =>
+            // Re-enabled only after 500 ms without another switch, so a later disable wins.
+            onSelectionChangedEventEnabled.Throttle(TimeSpan.FromMilliseconds(500)).Where(x => x).Subscribe(enabled =>
                 selectionChangedEventEnabledFlag = true);
             onSelectionChangedEventEnabled.Where(x => !x).Subscribe(enabled => selectionChangedEventEnabledFlag = false);
 
-            _events.WindowSelectionChanged.Subscribe(async sel =>
+            _onSelectionChangedEventSubscription = _events.WindowSelectionChanged.Subscribe(async sel =>
             {
                 if (!selectionChangedEventEnabledFlag)
                 {
@@ -354,7 +358,11 @@ namespace GarnoRix.OfficeAddin.Control
 
         private void InitializeBrowser()
         {
-            webView?.Dispose();
+            if (webView != null)
+            {
+                parentContainer.Children.Remove(webView);
+                webView.Dispose();
+            }
             webView = new Microsoft.Web.WebView2.Wpf.WebView2();
             parentContainer.Children.Add(webView);
 
@@ -432,12 +440,13 @@ namespace GarnoRix.OfficeAddin.Control
 
             };
 
-            CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions(additionalBrowserArguments: " --disable-web-security");
+            CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions();
             string userDataFolder = Path.Combine(AppConfig.UserAppDataFolder, AppConfig.WebView2UserDataFolder);
 
-            try
+            // The catch is inside the async lambda, because the creation fails after its first await.
+            Action action = async () =>
             {
-                Action action = async () =>
+                try
                 {
                     var env = await CoreWebView2Environment.CreateAsync(
                             browserExecutableFolder: browserExecutableFolder,
@@ -445,16 +454,16 @@ namespace GarnoRix.OfficeAddin.Control
                             options: options
                     );
                     await webView.EnsureCoreWebView2Async(env);
-                };
+                }
+                catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ex)
+                {
+                    Logger.Error(ex);
+                    Halt("It seems that Microsoft WebView 2 component was uninstalled from your system. Please reinstall GarnoRix.");
+                }
+            };
 
-                // UI thread
-                this.Dispatcher.Invoke(action);
-            }
-            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ex)
-            {
-                Logger.Error(ex);
-                Halt("It seems that Microsoft WebView 2 component was uninstalled from your system. Please reinstall GarnoRix.");
-            }
+            // UI thread
+            this.Dispatcher.Invoke(action);
         }
 
         private void Halt(string message)
@@ -866,7 +875,7 @@ namespace GarnoRix.OfficeAddin.Control
                         var r = range.Range.Duplicate;
 
                         var pf = r.ParagraphFormat.Duplicate;
-                        findTextHandler(r, oldText);
+                        FixRangeByTextFind(r, oldText);
 
                         var hyperlinks = r.Hyperlinks.Select(x => new { TextToDisplay = x.TextToDisplay, ScopeText = x.Range.Text.Trim(trimChars), Address = x.Address }).ToList();
                         var comments = r.Comments.Where(x => x.Scope.InRange(r)).Select(x => new { Text = x.Range.Text, ScopeText = x.Scope.Text.Trim(trimChars) }).ToList();
@@ -983,6 +992,7 @@ namespace GarnoRix.OfficeAddin.Control
             }
             catch (Exception ex)
             {
+                onSelectionChangedEventEnabled.OnNext(true);
                 await OnApiException(ex, onError);
                 return false;
             }
@@ -1611,7 +1621,7 @@ namespace GarnoRix.OfficeAddin.Control
                 var args = ((JObject)data).ToObject<ApiSendmailArgs>();
                 await Task.Factory.StartNew(() =>
                 {
-                    Process.Start(string.Format("mailto:{0}?subject={1}&body={2}", args.address, args.subject, args.message));
+                    Process.Start(string.Format("mailto:{0}?subject={1}&body={2}", args.address, Uri.EscapeDataString(args.subject ?? ""), Uri.EscapeDataString(args.message ?? "")));
                 });
 
                 if (!string.IsNullOrEmpty(onSuccess))
@@ -1877,8 +1887,8 @@ namespace GarnoRix.OfficeAddin.Control
                                     f.Text = e.Text;
                                     f.Forward = true;
 
-                                    // match first word at first try
-                                    if (!f.Execute())
+                                    // match first word at first try; with no earlier word there is nothing to retry from
+                                    if (!f.Execute() && _SpeakTextRangeLast != null)
                                     {
                                         r.Start = _SpeakTextRangeLast.Start;
                                         f.Execute();
@@ -2104,7 +2114,7 @@ namespace GarnoRix.OfficeAddin.Control
 
                 try
                 {
-                    await this.Dispatcher.InvokeAsync(async () =>
+                    await await this.Dispatcher.InvokeAsync(async () =>
                     {
                         return await webView.InvokeScriptAsync("gingerStart", argument.ToString());
                     });
@@ -2118,7 +2128,7 @@ namespace GarnoRix.OfficeAddin.Control
 
         async Task OnGingerException(Exception ex)
         {
-
+            Logger.Error(ex);
         }
 
         async Task GingerSelectionChanged()
@@ -2299,6 +2309,10 @@ namespace GarnoRix.OfficeAddin.Control
                 catch (Exception ex)
                 {
                     Logger.Error("Cannot open Url: " + ex.Message);
+                }
+                finally
+                {
+                    proc.Dispose();
                 }
             });
         }
