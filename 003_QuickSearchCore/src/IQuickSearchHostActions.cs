@@ -9,7 +9,7 @@ namespace QuickSearchCore
         /// <summary>
         /// The optional QuickSearchData carries the selection context for the translation.
         /// </summary>
-        Task TranslateText(string text, string paragrath, int? pos, bool readOnly, string lang = null, QuickSearchData qSHelper = null, bool isFromWoW = false, bool needSyncQSMode = false);
+        Task TranslateText(string text, string paragraph, int? pos, bool readOnly, string lang = null, QuickSearchData qsHelper = null, bool isFromWoW = false, bool needSyncQSMode = false);
 
         /// <summary>
         /// Opens an expanded view; canInsert allows writing the result back into the source app.

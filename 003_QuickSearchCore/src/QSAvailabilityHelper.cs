@@ -218,13 +218,13 @@ namespace QuickSearchCore
             }
 
             // Picks the list for this trigger and text kind, then adds the entries common to all.
-            var steExceptions = ((type == QuickSearchTypeEnum.Icon) ?
+            var siteExceptions = ((type == QuickSearchTypeEnum.Icon) ?
                     (isSelectionReadOnly ? QuickSearchConsts.QuickSearchIconReadingSiteExceptions : QuickSearchConsts.QuickSearchIconWritingSiteExceptions) :
                     (isSelectionReadOnly ? QuickSearchConsts.QuickSearchDoubleClickReadingSiteExceptions : QuickSearchConsts.QuickSearchDoubleClickWritingSiteExceptions))
                 .Union(QuickSearchConsts.QuickSearchCommonSiteExceptions);
 
             // ReSharper disable once StringLiteralTypo
-            var pattern = "(" + string.Join("|", steExceptions) + ")";
+            var pattern = "(" + string.Join("|", siteExceptions) + ")";
 
             return Regex.IsMatch(browserUrl, pattern, RegexOptions.IgnoreCase);
         }

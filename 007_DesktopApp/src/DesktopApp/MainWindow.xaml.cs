@@ -734,19 +734,19 @@ namespace DesktopApp
             _ = ProcessDeepLinksAsync();
         }
 
-        public async Task TranslateText(string text, string paragrath, int? pos, bool readOnly, string lang = null, QuickSearchData qSHelper = null, bool isFromWoW = false, bool needSyncQSMode = false)
+        public async Task TranslateText(string text, string paragraph, int? pos, bool readOnly, string lang = null, QuickSearchData qsHelper = null, bool isFromWoW = false, bool needSyncQSMode = false)
         {
-            _qsHelper = qSHelper;
+            _qsHelper = qsHelper;
             // Insertion back into the source app is allowed only when the text is not read-only
             // and quick search data exists.
-            var canReplace = !readOnly && qSHelper != null;
+            var canReplace = !readOnly && qsHelper != null;
 
             if (needSyncQSMode)
             {
                 await GetQsStorageItem();
             }
 
-            await AppTranslate(text, paragrath, canReplace, lang, isFromIcon: false, isFromWow: isFromWoW);
+            await AppTranslate(text, paragraph, canReplace, lang, isFromIcon: false, isFromWow: isFromWoW);
         }
 
         public async Task RegisterHotKey(string key)

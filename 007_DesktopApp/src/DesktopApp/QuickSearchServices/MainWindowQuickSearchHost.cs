@@ -24,9 +24,9 @@ namespace DesktopApp.QuickSearchServices
             set => _mainWindow.LastQsMode = value;
         }
 
-        public Task TranslateText(string text, string paragrath, int? pos, bool readOnly, string lang = null, QuickSearchData qSHelper = null, bool isFromWoW = false, bool needSyncQSMode = false)
+        public Task TranslateText(string text, string paragraph, int? pos, bool readOnly, string lang = null, QuickSearchData qsHelper = null, bool isFromWoW = false, bool needSyncQSMode = false)
         {
-            return _mainWindow.TranslateText(text, paragrath, pos, readOnly, lang, qSHelper, isFromWoW, needSyncQSMode);
+            return _mainWindow.TranslateText(text, paragraph, pos, readOnly, lang, qsHelper, isFromWoW, needSyncQSMode);
         }
 
         public Task QSShowMore(string tab, string text, string sentence = "", bool canInsert = false, string lang = "", string target = "", QSSources qsSource = default, string qsRephrase = "", QuickSearchData qsHelper = null)
