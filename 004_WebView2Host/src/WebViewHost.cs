@@ -477,9 +477,9 @@ namespace WebView2Host
                 try
                 {
                     string json = args.WebMessageAsJson;
-                    // Only messages up to 1,048,576 characters are checked for control frames;
-                    // longer ones go straight to the bridge.
-                    if (json.Length <= 1048576)
+                    // Only messages up to the bridge's MaxMessageLength are checked for control
+                    // frames; longer ones go straight to the bridge.
+                    if (json.Length <= NativeBridge.NativeBridgeEndpoint.MaxMessageLength)
                     {
                         var control = NativeBridge.NativeBridgeEndpoint.ParseObject(json);
                         // A control frame is an object with exactly one key, so
