@@ -56,7 +56,7 @@ namespace QuickSearchUI
         /// Escape closes the window and drops the cached instance; without the reset, Instance
         /// would return a closed window that throws when shown.
         /// </summary>
-        private void QuickSearchWindow_OnPreviewKeyDown(object sender, KeyEventArgs e)
+        private void EdgeAlertWindow_OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Escape)
             {
@@ -113,8 +113,8 @@ namespace QuickSearchUI
                 Hide();
             }
 
-            Left = Convert.ToInt32(_qsData.LastSelectionLeft - 15);
-            Top = Convert.ToInt32(_qsData.LastSelectionTop + _qsData.LastSelectionHeight - 15);
+            Left = _qsData.LastSelectionLeft - 15;
+            Top = _qsData.LastSelectionTop + _qsData.LastSelectionHeight - 15;
             Show();
 
             // Placement can only be read after Show, because the native handle and monitor are
@@ -124,8 +124,8 @@ namespace QuickSearchUI
             var width = Convert.ToInt32(Width * placement.DpiScaleX);
             var height = Convert.ToInt32(Height * placement.DpiScaleY);
 
-            var monitorX = Convert.ToInt32(_qsData.LastSelectionLeft - 15);
-            var monitorY = Convert.ToInt32(_qsData.LastSelectionTop + _qsData.LastSelectionHeight - 15);
+            var monitorX = _qsData.LastSelectionLeft - 15;
+            var monitorY = _qsData.LastSelectionTop + _qsData.LastSelectionHeight - 15;
 
             // Sets the position and a size in device pixels through the native call; a 300x120
             // window at a scale of 1.5 becomes 450x180.

@@ -153,7 +153,8 @@ namespace QuickSearchUI
 
             var length = automationData.Text.Length;
 
-            var limit = automationData.IsHieroglyph ? 100 : qsMode == QSModes.TranslateOption ? 300 : 450;
+            var limit = automationData.IsHieroglyph ? QuickSearchConsts.QuickSearchHieroglyphsCount
+                : qsMode == QSModes.TranslateOption ? QuickSearchConsts.QuickSearchSymbolsCountHotKey : QuickSearchConsts.QuickSearchSymbolsCount;
             var useQS = length <= limit;
 
             if (useQS && qsMode == QSModes.TranslateOption && !QuickSearchData.UseQSForShortcut)
@@ -183,12 +184,12 @@ namespace QuickSearchUI
             });
             task.ContinueWith(_ =>
             {
-                Dispatcher.Invoke(() => ActivateTranslation2(isCorrection, qsMode, useQS));  
+                Dispatcher.Invoke(() => ActivateTranslationAfterCopy(isCorrection, qsMode, useQS));  
             });
             task.Start();
         }
 
-        private void ActivateTranslation2(bool isCorrection, QSModes qsMode, bool useQS)
+        private void ActivateTranslationAfterCopy(bool isCorrection, QSModes qsMode, bool useQS)
         {
             var automationData = AutomationWatcher?.CurrentQuickSearchData;
             if (automationData == null) return;
@@ -339,18 +340,18 @@ namespace QuickSearchUI
             // This is the vertical extent of the selection, from the first line's top to the last
             // line's bottom. Its midpoint decides whether the icon goes above or below the
             // selection.
-            var selectionWidth = automationData.LastSelectionTop + automationData.LastSelectionHeight - automationData.FirstSelectionTop;
-            var middleTop = automationData.FirstSelectionTop + (selectionWidth / 2);
+            var selectionHeight = automationData.LastSelectionTop + automationData.LastSelectionHeight - automationData.FirstSelectionTop;
+            var middleTop = automationData.FirstSelectionTop + (selectionHeight / 2);
 
             // The icon goes above the first line only when the mouse is in the upper half of a
             // multi-line selection in an app not listed for bottom placement. In every other case
             // it sits 12 units under the last line.
             WindowPlacementService.SetWindowPos(Handle, 
                 WindowPlacementService.TopmostHandle,
-                Convert.ToInt32(mousePosition.X - 10),
+                mousePosition.X - 10,
                 mousePosition.Y <= middleTop && !automationData.IsOneSelection && QuickSearchConsts.QuickSearchAlwaysBottomIconApps.All(a => a != automationData.AppName)
-                    ? Convert.ToInt32(automationData.FirstSelectionTop - height + 12)
-                    : Convert.ToInt32(automationData.LastSelectionTop + automationData.LastSelectionHeight - 12),
+                    ? automationData.FirstSelectionTop - height + 12
+                    : automationData.LastSelectionTop + automationData.LastSelectionHeight - 12,
                 width,
                 height);
 

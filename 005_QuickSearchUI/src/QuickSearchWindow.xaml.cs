@@ -57,16 +57,14 @@ namespace QuickSearchUI
             base.OnSourceInitialized(e);
             var interopHelper = new WindowInteropHelper(this);
             var windowStyle = GetWindowLong(interopHelper.Handle, GWL_EXSTYLE);
-            var br = SetWindowLong(interopHelper.Handle, GWL_EXSTYLE, windowStyle | WS_EX_NOACTIVATE);
+            SetWindowLong(interopHelper.Handle, GWL_EXSTYLE, windowStyle | WS_EX_NOACTIVATE);
         }
 
         public IntPtr Handle
         {
             get
             {
-
-                WindowInteropHelper wnd = new WindowInteropHelper(this);
-                return wnd.Handle;
+                return new WindowInteropHelper(this).Handle;
             }
         }
         #endregion
@@ -363,8 +361,8 @@ namespace QuickSearchUI
 
             // Places the pop-up 15 pixels left of the selection and 15 pixels above its bottom
             // edge, so it overlaps the end of the selected line slightly.
-            var left = Convert.ToInt32(_qsData.LastSelectionLeft - 15);
-            var top = Convert.ToInt32(_qsData.LastSelectionTop + _qsData.LastSelectionHeight - 15);
+            var left = _qsData.LastSelectionLeft - 15;
+            var top = _qsData.LastSelectionTop + _qsData.LastSelectionHeight - 15;
 
             top = fixInitialTopPosition(top);
 
@@ -466,14 +464,14 @@ namespace QuickSearchUI
         /// units in height or 30 units in width. QuickSearchSetSize adds and removes the same
         /// margins.
         /// </summary>
-        public double QuickSearchWindowMinHeight => 229 * (ScalingService?.CurrentScaling ?? 1.0) + 26;
-        public double QuickSearchWindowMaxHeight => 400 * (ScalingService?.CurrentScaling ?? 1.0) + 26;
-        public double QuickSearchDefaultHeight => 229 * (ScalingService?.CurrentScaling ?? 1.0) + 26;
-        public double QuickSearchDefaultWidth => 450 * (ScalingService?.CurrentScaling ?? 1.0) + 30;
+        public double QuickSearchWindowMinHeight => QuickSearchConsts.QuickSearchDefaultWebViewHeight * (ScalingService?.CurrentScaling ?? 1.0) + QuickSearchConsts.QuickSearchAdditionalHeight;
+        public double QuickSearchWindowMaxHeight => QuickSearchConsts.QuickSearchMaxWebViewHeight * (ScalingService?.CurrentScaling ?? 1.0) + QuickSearchConsts.QuickSearchAdditionalHeight;
+        public double QuickSearchDefaultHeight => QuickSearchConsts.QuickSearchDefaultWebViewHeight * (ScalingService?.CurrentScaling ?? 1.0) + QuickSearchConsts.QuickSearchAdditionalHeight;
+        public double QuickSearchDefaultWidth => 450 * (ScalingService?.CurrentScaling ?? 1.0) + QuickSearchConsts.QuickSearchAdditionalWidth;
 
         public QSAvailabilityHelper QuickSearchAvailabilityHelper { get; set; }
 
-        public void UpdateLayout2()
+        public void UpdateLocalizedStrings()
         {
         }
 
@@ -494,7 +492,7 @@ namespace QuickSearchUI
             // thread. AppClean is started here but not awaited.
             Dispatcher.Invoke(AppClean);
 
-            Dispatcher.Invoke(() => Width = 480);
+            Dispatcher.Invoke(() => Width = QuickSearchConsts.QuickSearchDefaultWidth);
 
             Dispatcher.Invoke(Hide);
         }
@@ -663,11 +661,11 @@ namespace QuickSearchUI
                     double zoom = ScalingService?.CurrentScaling ?? 1.0;
                     if (p.width.HasValue)
                     {
-                        Width = p.width.Value * zoom + 30;
+                        Width = p.width.Value * zoom + QuickSearchConsts.QuickSearchAdditionalWidth;
                     }
                     if (p.height.HasValue)
                     {
-                        Height = p.height.Value * zoom + 26;
+                        Height = p.height.Value * zoom + QuickSearchConsts.QuickSearchAdditionalHeight;
                     }
                     if (_qsData != null)
                     {
@@ -676,8 +674,8 @@ namespace QuickSearchUI
 
                     return Task.FromResult<object>(new
                     {
-                        width = (Width - 30) / zoom,
-                        height = (Height - 26) / zoom
+                        width = (Width - QuickSearchConsts.QuickSearchAdditionalWidth) / zoom,
+                        height = (Height - QuickSearchConsts.QuickSearchAdditionalHeight) / zoom
                     });
                 },
             });

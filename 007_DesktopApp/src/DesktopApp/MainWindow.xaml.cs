@@ -983,7 +983,7 @@ namespace DesktopApp
             // at creation.
             InitNotifyIcon();
             UpdateLayout2();
-            _quickSearchModule?.Window?.UpdateLayout2();
+            _quickSearchModule?.Window?.UpdateLocalizedStrings();
         }
 
         private void UpdateLayout2()
