@@ -22,35 +22,35 @@ namespace Shared.Common.Helpers
         {
             try
             {
-                string appData;
+                string profileFolder;
                 // Falls back to the "Default" profile if Local State is missing a profile name or
                 // cannot be read.
                 string profileName = "Default";
-                string profileNameFilePath = "";
+                string userDataFolder = "";
 
                 try
                 {
                     // The Roaming folder path plus ".." reaches AppData\Local, where the browser's
                     // User Data folder lives.
-                    profileNameFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                    userDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                     if(!isEdge)
-                        profileNameFilePath = Path.Combine(profileNameFilePath, "..", "Local", "Google", "Chrome", "User Data");
+                        userDataFolder = Path.Combine(userDataFolder, "..", "Local", "Google", "Chrome", "User Data");
                     else
-                        profileNameFilePath = Path.Combine(profileNameFilePath, "..", "Local", "Microsoft", "Edge", "User Data");
+                        userDataFolder = Path.Combine(userDataFolder, "..", "Local", "Microsoft", "Edge", "User Data");
 
-                    string _prefsLocalStatepath = Path.Combine(profileNameFilePath, "Local State");
+                    string localStatePath = Path.Combine(userDataFolder, "Local State");
                     // No Local State file means the browser is not installed for this user, so the
                     // result is false.
-                    if (!File.Exists(_prefsLocalStatepath))
+                    if (!File.Exists(localStatePath))
                         return false;
-                    using (StreamReader stmr = File.OpenText(_prefsLocalStatepath))
+                    using (StreamReader file = File.OpenText(localStatePath))
                     {
-                        using (JsonTextReader reader = new JsonTextReader(stmr))
+                        using (JsonTextReader reader = new JsonTextReader(file))
                         {
-                            JObject o2 = (JObject)JToken.ReadFrom(reader);
+                            JObject localState = (JObject)JToken.ReadFrom(reader);
                             // If "profile" is absent, this throws, the inner catch handles it, and
                             // "Default" stays in use.
-                            profileName = o2["profile"]["last_used"]?.ToString();
+                            profileName = localState["profile"]["last_used"]?.ToString();
                         }
                     }
 
@@ -62,18 +62,18 @@ namespace Shared.Common.Helpers
 
                 }
 
-                appData = Path.Combine(profileNameFilePath, profileName);
+                profileFolder = Path.Combine(userDataFolder, profileName);
 
-                bool IsInstalled;
-                bool IsEnabled;
+                bool isInstalled;
+                bool isEnabled;
 
                 // A Preferences entry counts only when it lists the extension; otherwise Secure
                 // Preferences decides.
-                if (checkEnabled("Preferences", appData, out IsInstalled, out IsEnabled) && IsInstalled)
-                    return IsEnabled;
+                if (checkEnabled("Preferences", profileFolder, out isInstalled, out isEnabled) && isInstalled)
+                    return isEnabled;
 
-                if (checkEnabled("Secure Preferences", appData, out IsInstalled, out IsEnabled))
-                    return IsEnabled;
+                if (checkEnabled("Secure Preferences", profileFolder, out isInstalled, out isEnabled))
+                    return isEnabled;
 
                 return false;
             }
@@ -102,22 +102,22 @@ namespace Shared.Common.Helpers
                 using (var file = File.OpenText(prefspath))
                 using (var reader = new JsonTextReader(file))
                 {
-                    JObject o2 = (JObject)JToken.ReadFrom(reader);
-                    var x = o2["extensions"]?["settings"];
-                    if (x == null)
+                    JObject preferences = (JObject)JToken.ReadFrom(reader);
+                    var extensionSettings = preferences["extensions"]?["settings"];
+                    if (extensionSettings == null)
                         return false;
 
-                    var myExtensionObject = x[MyExtensionID];
+                    var myExtensionObject = extensionSettings[MyExtensionID];
                     if (myExtensionObject != null)
                     {
                         isInstalled = true;
                         var disableReasons = myExtensionObject["disable_reasons"];
-                        var stateTr = myExtensionObject["state"];
+                        var state = myExtensionObject["state"];
                         
                         // A "state" value of "1" means enabled. Without "state", the extension
                         // counts as enabled when disable_reasons is missing or empty.
-                        if (stateTr != null)
-                            isEnabled = stateTr.ToString() == "1";
+                        if (state != null)
+                            isEnabled = state.ToString() == "1";
                         else
                             isEnabled = (disableReasons == null) || (!disableReasons.Any());
                     }

@@ -33,12 +33,12 @@ namespace Shared.Common.Helpers
         public static bool IsWebView2Installed(string webView2Version)
         {
             var runtimeVersionString = GetWebViewVersionString();
-            if ((runtimeVersionString == null) || string.IsNullOrWhiteSpace(runtimeVersionString.ToString()))
+            if ((runtimeVersionString == null) || string.IsNullOrWhiteSpace(runtimeVersionString))
                 return false;
 
             // Throws on a value that is not a dotted version, and the caller receives the
             // exception.
-            Version runtimeVersion = new Version(runtimeVersionString.ToString());
+            Version runtimeVersion = new Version(runtimeVersionString);
             Version version = new Version(webView2Version);
             return runtimeVersion.CompareTo(version) >= 0;
         }

@@ -13,7 +13,7 @@ namespace Shared.Common.Services
         /// </summary>
         Task<T> GetFreshAsync<T>(string name);
         Task SetAsync<T>(string name, T value);
-        Task DeleteAsync(string oName);
+        Task DeleteAsync(string name);
         void Clear();
     }
 }
