@@ -6,7 +6,7 @@ namespace GarnoRix.Common.Services
     {
         Task<T> GetAsync<T>(string name);
         Task SetAsync<T>(string name, T value);
-        Task DeleteAsync(string oName);
+        Task DeleteAsync(string name);
         /// <summary>
         /// Synchronous unlike the other members; removes every stored value at once.
         /// </summary>
