@@ -27,7 +27,7 @@ namespace DesktopApp.Tests
         public void The_sign_in_state_survives_base64url_both_ways()
         {
             var state = "initiator=3f2a?b>&loc=12";
-            var encoded = state.ToBase64SUrltring();
+            var encoded = state.ToBase64UrlString();
 
             Assert.DoesNotContain('=', encoded);
             Assert.DoesNotContain('+', encoded);

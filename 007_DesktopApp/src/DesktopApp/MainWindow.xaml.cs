@@ -1030,7 +1030,7 @@ namespace DesktopApp
 
                 // The state is base64url of "loc=<eventLocation>" and is then URL-escaped. A null
                 // location gives "loc=".
-                var state = Uri.EscapeDataString("&state=" + ("loc=" + param.eventLocation).ToBase64SUrltring());
+                var state = Uri.EscapeDataString("&state=" + ("loc=" + param.eventLocation).ToBase64UrlString());
                 switch (param.loginType)
                 {
                     case ApiRegisterArgs.LoginTypes.Mail:
@@ -1360,7 +1360,7 @@ namespace DesktopApp
 
         private bool IsRegisteredOnStartUp()
         {
-            return RegistryHelper.IsRegisteredOnSturtUp(ShortcutHelper.AutoStartPath) == true;
+            return RegistryHelper.IsRegisteredOnStartUp(ShortcutHelper.AutoStartPath) == true;
         }
 
         private void RegisterOnSturtUp(bool on)
@@ -1811,7 +1811,7 @@ namespace DesktopApp
 
             // The state encoding matches ApiRegister. The template gets the UI language, location,
             // version and state in that order.
-            var state = Uri.EscapeDataString("&state=" + ("loc=" + p.eventLocation).ToBase64SUrltring());
+            var state = Uri.EscapeDataString("&state=" + ("loc=" + p.eventLocation).ToBase64UrlString());
             await UriHelper.OpenWebUrl(string.Format(url, uiLanguage, p.eventLocation, GetVersion(), state));
         }
     }

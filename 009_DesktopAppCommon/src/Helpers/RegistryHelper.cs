@@ -57,7 +57,7 @@ namespace DesktopApp.Common.Helpers
             }
         }
 
-        public static bool IsRegisteredOnSturtUp(string exePath)
+        public static bool IsRegisteredOnStartUp(string exePath)
         {
             using (var key = Registry.CurrentUser.OpenSubKey(RunKey))
             {

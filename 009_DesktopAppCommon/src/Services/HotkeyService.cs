@@ -182,26 +182,26 @@ namespace DesktopApp.Common.Services
                 return result;
             }
 
-            var splitted = key.ToLowerInvariant().Split('+');
+            var parts = key.ToLowerInvariant().Split('+');
             var mod = KeyModifiers.none;
-            if (splitted.Any(x => x == "ctrl"))
+            if (parts.Any(x => x == "ctrl"))
             {
                 mod |= KeyModifiers.Control;
             }
-            if (splitted.Any(x => x == "alt"))
+            if (parts.Any(x => x == "alt"))
             {
                 mod |= KeyModifiers.Alt;
             }
-            if (splitted.Any(x => x == "shift"))
+            if (parts.Any(x => x == "shift"))
             {
                 mod |= KeyModifiers.Shift;
             }
-            if (splitted.Any(x => x == "win"))
+            if (parts.Any(x => x == "win"))
             {
                 mod |= KeyModifiers.Windows;
             }
 
-            var keys = splitted
+            var keys = parts
                 .Where(x => x != "ctrl" && x != "alt" && x != "shift" && x != "win" && x.Length > 0)
                 .Select(ParseKey)
                 .ToList();

@@ -11,7 +11,7 @@ namespace DesktopApp.Common.Utils
         /// <summary>
         /// '+' and '/' become '-' and '_', and the '=' padding is dropped.
         /// </summary>
-        public static string ToBase64SUrltring(this string text)
+        public static string ToBase64UrlString(this string text)
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(text ?? string.Empty))
                 .TrimEnd('=').Replace('+', '-').Replace('/', '_');

@@ -1114,7 +1114,7 @@ namespace DesktopApp.OfficeAddin.Control
                 var loginType = args.loginType;
                 string url = "";
                 string version = GetVersion();
-                string state = string.Format("{0}={1}&{2}={3}", "initiator", _authInitiator, "loc", args.eventLocation).ToBase64SUrltring();
+                string state = string.Format("{0}={1}&{2}={3}", "initiator", _authInitiator, "loc", args.eventLocation).ToBase64UrlString();
                 string escapedState = Uri.EscapeDataString("&state=" + state);
                 switch (loginType)
                 {
@@ -1652,7 +1652,7 @@ namespace DesktopApp.OfficeAddin.Control
                     throw new NativeBridgeException("UNSUPPORTED", "Login type has no native operation");
             }
 
-            var state = Uri.EscapeDataString($"&state={($"initiator={_authInitiator}&loc={p.eventLocation}").ToBase64SUrltring()}");
+            var state = Uri.EscapeDataString($"&state={($"initiator={_authInitiator}&loc={p.eventLocation}").ToBase64UrlString()}");
             await OpenWebUrl(string.Format(url, uiLanguage, p.eventLocation, Assembly.GetExecutingAssembly().GetName().Version.ToString(), state));
         }
 
