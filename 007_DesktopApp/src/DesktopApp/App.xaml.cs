@@ -250,7 +250,7 @@ namespace DesktopApp
                         SendLoginMessageToOfficeAddin(token, eventInitiator);
                         break;
 
-                    case string c when c == "search":
+                    case "search":
 
                         PendingDeepLinks.Enqueue(("1", data["text"], data["srclang"], data["trglang"]));
                         // If Main Window is already up → act immediately
@@ -259,7 +259,7 @@ namespace DesktopApp
                             mw.ProcessDeepLinksAsync();
                         break;
 
-                    case string c when c == "correct":
+                    case "correct":
 
                         PendingDeepLinks.Enqueue(("2", data["text"], data["lang"], ""));
                         // If Main Window is already up → act immediately

@@ -14,6 +14,7 @@ using NLog;
 using QuickSearchCore;
 using QuickSearchUI;
 using Shared.Common;
+using Shared.Common.Consts;
 using Shared.Common.Enums;
 using Shared.Common.Helpers;
 using System;
@@ -61,12 +62,12 @@ namespace DesktopApp
         QuickSearchModule _quickSearchModule;
 
         QuickSearchData _qsHelper; //store Browser selection specific data  (like sibling handle)            
-        QSAvailabilityHelper _qSAvailabilityHelper;
+        QSAvailabilityHelper _qsAvailabilityHelper;
         public static readonly DependencyProperty BackgroundColorProperty = DependencyProperty.Register("BackgroundColor", typeof(string), typeof(MainWindow), new PropertyMetadata(null));
         public static readonly DependencyProperty ForegroundColorProperty = DependencyProperty.Register("ForegroundColor", typeof(string), typeof(MainWindow), new PropertyMetadata(null));
         private void CreateQuickSearch(ILocalStorageService localStorageService)
         {
-            _qSAvailabilityHelper = new QSAvailabilityHelper(localStorageService);
+            _qsAvailabilityHelper = new QSAvailabilityHelper(localStorageService);
             // Both this method and MainWindow_Loaded create the hotkey service only if it is
             // missing, so they share one instance.
             _hotkeyService = _hotkeyService ?? new HotkeyService(delay: 2000,
@@ -103,7 +104,7 @@ namespace DesktopApp
             // Initialize runs again on every call.
             _quickSearchModule = _quickSearchModule ?? new QuickSearchModule(quickSearchModuleOptions);
             module = _quickSearchModule;
-            _quickSearchModule.Initialize(_qSAvailabilityHelper);
+            _quickSearchModule.Initialize(_qsAvailabilityHelper);
             _quickSearchUiService = _quickSearchModule.UiService;
         }
 
@@ -470,11 +471,11 @@ namespace DesktopApp
             isWindowDockedRight = x2 && GetScreenRatio().Screen.WorkingArea.Right == Left + Width;
             // The base width is multiplied by the current scaling. For example, windowWidth 540 at
             // 1.25 gives 675 single and 1350 double.
-            var scale = (x2 ? windowWidth * 2 : windowWidth) * DesktopApp.Services.ScalingService.Instance.CurrentScaling;
+            var newWidth = (x2 ? windowWidth * 2 : windowWidth) * DesktopApp.Services.ScalingService.Instance.CurrentScaling;
             // An unchanged width returns early and leaves any saved oldLeft in place for a later
             // restore.
-            if (Width == scale) return; ;
-            Width = scale;
+            if (Width == newWidth) return;
+            Width = newWidth;
             if (x2)
             {
                 // Left is captured before FixOutsideWindowPosition may move the wider window back
@@ -498,9 +499,9 @@ namespace DesktopApp
             isWindowDockedRight = isWide && GetScreenRatio().Screen.WorkingArea.Right == Left + Width;
             // The wide settings view uses a 960 DIP base. Otherwise the width falls back to
             // whatever the double-size toggle last chose.
-            var scale = (isWide ? 960 : (_isDoubleSize ? windowWidth * 2 : windowWidth)) * DesktopApp.Services.ScalingService.Instance.CurrentScaling;
-            if (Width == scale) return;
-            Width = scale;
+            var newWidth = (isWide ? 960 : (_isDoubleSize ? windowWidth * 2 : windowWidth)) * DesktopApp.Services.ScalingService.Instance.CurrentScaling;
+            if (Width == newWidth) return;
+            Width = newWidth;
             if (isWide)
             {
                 // SetWindowSizeDouble uses the same oldLeft, so whichever toggle narrows the
@@ -616,7 +617,7 @@ namespace DesktopApp
 
         private void ListenBroadCastMessages()
         {
-            string name = "GingerGlobalMessage";
+            var name = MessageConsts.GlobalMessageName;
             _wmListener = new WindowsMessageListenerService();
             _wmListener.RegisterMessage(name);
 
@@ -925,7 +926,7 @@ namespace DesktopApp
             try
             {
                 var param = data.ToObject<ApiToggleWindowSizeArgs>();
-                ApplySizeWindowButtomState(param.state, param.visible);
+                ApplySizeWindowButtonState(param.state, param.visible);
             }
             catch (Exception ex)
             {
@@ -982,11 +983,11 @@ namespace DesktopApp
             // The tray menu is rebuilt because its item captions are read from localized strings
             // at creation.
             InitNotifyIcon();
-            UpdateLayout2();
+            UpdateLocalizedStrings();
             _quickSearchModule?.Window?.UpdateLocalizedStrings();
         }
 
-        private void UpdateLayout2()
+        private void UpdateLocalizedStrings()
         {
             buttonMinimize.ToolTip = LocalizationStrings.TooltipButtonMinimize;
             buttonClose.ToolTip = LocalizationStrings.TooltipButtonClose;
@@ -1363,7 +1364,7 @@ namespace DesktopApp
             return RegistryHelper.IsRegisteredOnStartUp(ShortcutHelper.AutoStartPath) == true;
         }
 
-        private void RegisterOnSturtUp(bool on)
+        private void RegisterOnStartUp(bool on)
         {
             if (on)
                 RegistryHelper.InstallMeOnStartUp($"\"{ShortcutHelper.AutoStartPath}\" -minimized");
@@ -1531,7 +1532,7 @@ namespace DesktopApp
             }
         }
 
-        private void ApplySizeWindowButtomState(bool isChecked, bool? visible = null)
+        private void ApplySizeWindowButtonState(bool isChecked, bool? visible = null)
         {
             SetWindowSizeDouble(isChecked);
         }
@@ -1615,12 +1616,12 @@ namespace DesktopApp
                 {
                     RequireQuickSearch();
                     return Task.FromResult<object>(
-                        new { names = _qSAvailabilityHelper.ExcludedAppsAndDomains });
+                        new { names = _qsAvailabilityHelper.ExcludedAppsAndDomains });
                 },
                 QuickSearchExclusionsDelete = (p, ct) =>
                 {
                     RequireQuickSearch();
-                    _qSAvailabilityHelper.ExcludeUnsupportedApp(p.name);
+                    _qsAvailabilityHelper.ExcludeUnsupportedApp(p.name);
                     return Task.FromResult<object>(null);
                 },
                 QuickSearchOpenAccessibilityPreferences = async (p, ct) =>
@@ -1640,7 +1641,7 @@ namespace DesktopApp
                     RequireQuickSearch();
                     NativeEvent(
                         "accessibility.quickSearchStateUpdated",
-                        new { enabled = _qSAvailabilityHelper.GetIsAnyEnabled() });
+                        new { enabled = _qsAvailabilityHelper.GetIsAnyEnabled() });
                     return Task.FromResult<object>(null);
                 },
                 QuickSearchStorageChanged = async (p, ct) =>
@@ -1685,7 +1686,7 @@ namespace DesktopApp
                 {
                     // The registry is read back after the write, and the call fails if the saved
                     // state differs from the request.
-                    RegisterOnSturtUp(p.enabled);
+                    RegisterOnStartUp(p.enabled);
                     var enabled = IsRegisteredOnStartUp();
                     if (enabled != p.enabled)
                     {
@@ -1739,7 +1740,7 @@ namespace DesktopApp
         {
             // Bridge operations that need quick search fail with NATIVE_UNAVAILABLE until
             // CreateQuickSearch has built the module.
-            if (_quickSearchModule?.AutomationWatcher == null || _qSAvailabilityHelper == null)
+            if (_quickSearchModule?.AutomationWatcher == null || _qsAvailabilityHelper == null)
             {
                 throw new NativeBridgeException("NATIVE_UNAVAILABLE", "Quick Search module unavailable");
             }
@@ -1769,7 +1770,7 @@ namespace DesktopApp
                 RegistryHelper.UpdateRegistrySetting("AppId", p.appId);
             }
 
-            _qSAvailabilityHelper.SetQuickSearchMode(
+            _qsAvailabilityHelper.SetQuickSearchMode(
                 p.isQuickSearchEnabled == false ? "disabled" : p.quickSearch,
                 p.isDoubleClickEnabled == false
                     ? "disabled"
@@ -1787,21 +1788,21 @@ namespace DesktopApp
         public async Task NativeRegister(AuthPayload p)
         {
             string url;
-            switch (p.loginType)
+            switch ((NativeLoginType)p.loginType)
             {
-                case 1:
+                case NativeLoginType.Login:
                     url = Consts.AuthLoginUrlTemplate;
                     break;
-                case 2:
+                case NativeLoginType.Facebook:
                     url = Consts.AuthFaceBookUrlTemplate;
                     break;
-                case 3:
+                case NativeLoginType.Google:
                     url = Consts.AuthGoogleUrlTemplate;
                     break;
-                case 4:
+                case NativeLoginType.Register:
                     url = Consts.AuthRegisterUrlTemplate;
                     break;
-                case 5:
+                case NativeLoginType.Apple:
                     url = Consts.AuthAppleUrlTemplate;
                     break;
                 // Login type 0 and values above 5 have no URL template.

@@ -20,7 +20,7 @@ namespace DesktopApp.Helpers
         /// Builds the path under the user's Programs folder, in a vendor subfolder, ending in
         /// ".lnk". Any dots in the vendor name are stripped before it is used as a folder name.
         /// </summary>
-        public static string GetShortcutPath() => Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Sample Vendor".Replace(".", "")), $"Sample Editor") + ".lnk";
+        public static string GetShortcutPath() => Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Common.Consts.VendorName.Replace(".", "")), Common.Consts.ProductName) + ".lnk";
 
         public static void CreateShortcut()
         {

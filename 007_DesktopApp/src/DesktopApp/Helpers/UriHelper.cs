@@ -23,14 +23,14 @@ namespace DesktopApp.Helpers
             // (20 tries x 100 ms).
             await Task.Factory.StartNew(() =>
             {
-                var pc = new Process();
+                var process = new Process();
                 try
                 {
                     // Shell execute is required so a URL opens in the default browser rather than
                     // being run as an executable.
-                    pc.StartInfo.UseShellExecute = true;
-                    pc.StartInfo.FileName = url;
-                    pc.Start();
+                    process.StartInfo.UseShellExecute = true;
+                    process.StartInfo.FileName = url;
+                    process.Start();
                     var handle = IntPtr.Zero;
                     for (int i = 0; i < 20; i++)
                     {
@@ -38,7 +38,7 @@ namespace DesktopApp.Helpers
                         {
                             // Reading the handle can throw while the process is starting up or
                             // once it has exited. A failed read just counts as one more try.
-                            handle = pc.MainWindowHandle;
+                            handle = process.MainWindowHandle;
                         }
                         catch
                         {
@@ -61,7 +61,7 @@ namespace DesktopApp.Helpers
                 }
                 finally
                 {
-                    pc.Dispose();
+                    process.Dispose();
                 }
             });
         }
