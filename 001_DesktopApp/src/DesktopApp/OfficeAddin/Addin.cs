@@ -26,6 +26,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Drawing;
 using Shared.Common.Services;
+using Shared.Common.Consts;
 using Shared.Common.Helpers;
 using OutlookApi = NetOffice.OutlookApi;
 using PowerPointApi = NetOffice.PowerPointApi;
@@ -79,8 +80,8 @@ namespace DesktopApp.OfficeAddin
             {
                 // Office may ask for ribbon XML before OnStartupComplete, so initialization is
                 // forced here as well.
-                Array cu = new List<object>().ToArray();
-                InitializeAll(ref cu);
+                Array custom = new object[0];
+                InitializeAll(ref custom);
 
                 // Any ribbon id that is not Word, PowerPoint or Outlook compose gets the Outlook
                 // explorer ribbon.
@@ -240,12 +241,12 @@ namespace DesktopApp.OfficeAddin
                 // Blocks on the async registry read each time the getter runs. Stored widths below
                 // 320 fall back to 350, so a pane collapsed to 200 reopens at 350. The getter also
                 // refreshes the cached field that the setter compares against.
-                int num = RegistryStorage.GetAsync<int>("Addin_InitialWidth").ConfigureAwait(continueOnCapturedContext: false).GetAwaiter().GetResult();
-                if (num >= 320)
+                int width = RegistryStorage.GetAsync<int>("Addin_InitialWidth").ConfigureAwait(continueOnCapturedContext: false).GetAwaiter().GetResult();
+                if (width >= AppConfig.MinWidth)
                 {
-                    return _TaskPaneWidth = num;
+                    return _TaskPaneWidth = width;
                 }
-                return _TaskPaneWidth = 350;
+                return _TaskPaneWidth = AppConfig.InitialWidth;
             }
             set
             {
@@ -409,7 +410,7 @@ namespace DesktopApp.OfficeAddin
                     float xDpi = dpi.X;
                     // Minimum width scales with the pane DPI ratio. For example, a ratio of 1.5
                     // gives (int)(1.5 * 320) = 480.
-                    int desiredWidth = (int)(xDpi * 320);
+                    int desiredWidth = (int)(xDpi * AppConfig.MinWidth);
                     if (taskPane.Width < desiredWidth)
                     {
                         // An Escape keystroke is sent before resizing the pane.
@@ -692,7 +693,6 @@ namespace DesktopApp.OfficeAddin
             catch (Exception e)
             {
                 Logger.Error(e);
-                var message = string.Format("An error occured.\n\n{0}", e.Message);
             }
         }
 
@@ -770,7 +770,7 @@ namespace DesktopApp.OfficeAddin
             Initialize();
 
             if (custom == null)
-                custom = new List<object>().ToArray();
+                custom = new object[0];
             // Uses the values OnConnection saved. Connection work is deferred until here rather
             // than done inside OnConnection.
             OnConnectionInternal(applicationInternal, connectModeInternal, addInInstInternal, ref custom);
@@ -1319,19 +1319,17 @@ namespace DesktopApp.OfficeAddin
             // Later calls return here, so handlers are not attached twice.
             if (_wmListener != null) return;
 
-            const string gingerGlobalMessage = "GingerGlobalMessage";
-
             _wmListener = new WindowsMessageListenerService();
-            _wmListener.RegisterMessage(gingerGlobalMessage);
+            _wmListener.RegisterMessage(MessageConsts.GlobalMessageName);
 
 
             _wmListener.Message += (s, e) =>
             {
-                // Only message id 5 on the registered global message is treated as a mode change.
-                // Every other id or name falls through untouched.
-                bool isModeChange = e.MessageId == 5;
+                // Only RibbonStateChanged on the registered global message is treated as a mode
+                // change. Every other id or name falls through untouched.
+                bool isModeChange = e.MessageId == (int)Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.RibbonStateChanged;
 
-                if (e.Name == gingerGlobalMessage && isModeChange)
+                if (e.Name == MessageConsts.GlobalMessageName && isModeChange)
                 {
                     try
                     {

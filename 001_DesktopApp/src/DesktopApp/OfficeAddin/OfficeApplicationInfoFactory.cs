@@ -24,7 +24,7 @@ namespace DesktopApp.OfficeAddin
             object application,
             bool connectModeIsStartup) where T : NetOffice.COMObject
         {
-            var task = default(IOfficeApplicationInfo);
+            var appInfo = default(IOfficeApplicationInfo);
             try
             {
                 var app = createInstance(application);
@@ -43,14 +43,14 @@ namespace DesktopApp.OfficeAddin
                         // An unparseable version becomes 0.0 instead of failing the lookup.
                         version = new Version();
                     }
-                    task = new OfficeApplicationInfo(appType, version, app);
+                    appInfo = new OfficeApplicationInfo(appType, version, app);
                 }
             }
             catch (Exception e)
             {
                 Logger.Error(e, "Error obtaining application instance.");
             }
-            return task;
+            return appInfo;
         }
 
         #endregion

@@ -38,11 +38,11 @@ namespace DesktopApp.OfficeAddin {
         /// With no mail item (the active inline response was not a MailItem), every kind of
         /// document end is searched.
         /// </summary>
-        public DocumentEndSearchType DocumentEndSearchType => mailItem == null ? DocumentEndSearchType.All : ((NetOffice.OutlookApi._MailItem)mailItem).BodyFormat.ToDocumentEndSearchType();
+        public DocumentEndSearchType DocumentEndSearchType => mailItem == null ? DocumentEndSearchType.All : mailItem.BodyFormat.ToDocumentEndSearchType();
 
         public long WMSenderId { get; set; }
 
-        public string Caption => ((NetOffice.OutlookApi._Explorer)explorer).Caption;
+        public string Caption => explorer.Caption;
 
         public object COMObject => explorer;
 
@@ -152,7 +152,7 @@ namespace DesktopApp.OfficeAddin {
                 // Remembered so that a later selection change can be told apart from the same
                 // mail. Selection is 1-based in Outlook. A failure leaves this null, and then
                 // selection changes never close the reply.
-                mailInFolderSelection = (((NetOffice.OutlookApi._Explorer)this.explorer).Selection.Count >= 1) ? ((NetOffice.OutlookApi._Explorer)this.explorer).Selection[1] as MailItem : null;
+                mailInFolderSelection = (this.explorer.Selection.Count >= 1) ? this.explorer.Selection[1] as MailItem : null;
             } catch (Exception exc) {
                 Logger.Error("Failed to get first selection: " + exc.Message);
             }
@@ -164,7 +164,7 @@ namespace DesktopApp.OfficeAddin {
 
             // Null when no inline reply is open. Then OfficeDocument wraps null and no Word events
             // are hooked.
-            var wd = ((NetOffice.OutlookApi._Explorer)this.explorer).ActiveInlineResponseWordEditor as NetOffice.WordApi.Document;
+            var wd = this.explorer.ActiveInlineResponseWordEditor as NetOffice.WordApi.Document;
             Document = new OfficeDocument(wd);
             // Registers before the open notification below, so handlers that look the window up in
             // the cache can find it.
@@ -180,7 +180,7 @@ namespace DesktopApp.OfficeAddin {
                 word.WindowDeactivateEvent += word_WindowDeactivateEvent;
             }
 
-            mailItem = ((NetOffice.OutlookApi._Explorer)this.explorer).ActiveInlineResponse as MailItem;
+            mailItem = this.explorer.ActiveInlineResponse as MailItem;
             if (mailItem != null) {
                 mailItem.WriteEvent += mailItem_WriteEvent;
                 mailItem.SendEvent += mailItem_SendEvent;

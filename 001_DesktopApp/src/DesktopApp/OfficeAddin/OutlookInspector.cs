@@ -38,8 +38,8 @@ namespace DesktopApp.OfficeAddin {
                 try {
                     // Null unless the item is WordMail and the editor type is Word. COM errors are
                     // logged and also give null.
-                    return !((NetOffice.OutlookApi._Inspector)inspector).IsWordMail() ? (NetOffice.WordApi.Document)null :
-                    ((NetOffice.OutlookApi._Inspector)inspector).EditorType != NetOffice.OutlookApi.Enums.OlEditorType.olEditorWord ? (NetOffice.WordApi.Document)null : ((NetOffice.OutlookApi._Inspector)inspector).WordEditor as NetOffice.WordApi.Document;
+                    return !inspector.IsWordMail() ? (NetOffice.WordApi.Document)null :
+                    inspector.EditorType != NetOffice.OutlookApi.Enums.OlEditorType.olEditorWord ? (NetOffice.WordApi.Document)null : inspector.WordEditor as NetOffice.WordApi.Document;
                 } catch (Exception exc) {
                     Logger.Error("Couldn't get WordDocument", exc);
                     return null;
@@ -57,7 +57,7 @@ namespace DesktopApp.OfficeAddin {
         /// Inspector geometry is used as Outlook reports it, with no DPI conversion, unlike
         /// WordWindow.
         /// </summary>
-        public int Height => ((NetOffice.OutlookApi._Inspector)inspector).Height;
+        public int Height => inspector.Height;
 
         public IntPtr Hwnd {
             get {
@@ -74,7 +74,7 @@ namespace DesktopApp.OfficeAddin {
 
         public bool IsOutlookInline => false;
 
-        public int Left => ((NetOffice.OutlookApi._Inspector)inspector).Left;
+        public int Left => inspector.Left;
 
         public IntPtr TextAreaHwnd {
             get {
@@ -88,7 +88,7 @@ namespace DesktopApp.OfficeAddin {
 
         }
 
-        public int Top => ((NetOffice.OutlookApi._Inspector)inspector).Top;
+        public int Top => inspector.Top;
 
         public int Width => inspector.Width;
 

@@ -377,14 +377,14 @@ namespace GarnoRix.OfficeAddin
                 throw;
             }
                       
-            var taskPaneWapper = new TaskPaneWrapper(ctp, DesktopDPI) as ITaskPane;
+            var taskPaneWrapper = new TaskPaneWrapper(ctp, DesktopDPI) as ITaskPane;
 
             // The pane is keyed by the document's COM object, so there is at most one pane per
             // document. GetOfficeTaskPaneForDocument returns this entry instead of creating a
             // second one.
-            taskPanes[doc.COMObject] = taskPaneWapper;
+            taskPanes[doc.COMObject] = taskPaneWrapper;
 
-            taskPaneWapper.TaskPane.InitContent(hostApplicationEvents, doc, officeAppInfo, officeWindow);
+            taskPaneWrapper.TaskPane.InitContent(hostApplicationEvents, doc, officeAppInfo, officeWindow);
             
             Subject<ITaskPane> onSizeChange = new Subject<ITaskPane>();
 
@@ -394,9 +394,9 @@ namespace GarnoRix.OfficeAddin
             onSizeChange.Throttle(TimeSpan.FromSeconds(1)).Subscribe(_ =>
             {
                 // Save changes to size in registry. The window might have been closed at this point.
-                if (!taskPaneWapper.IsDisposed)
+                if (!taskPaneWrapper.IsDisposed)
                 {
-                    TaskPaneWidth = taskPaneWapper.Width;
+                    TaskPaneWidth = taskPaneWrapper.Width;
                 }
             });
 
@@ -408,21 +408,21 @@ namespace GarnoRix.OfficeAddin
                 if (!taskpaneSubscriptionInitialized)
                 {
                     taskpaneSubscriptionInitialized = true;
-                    taskPaneWapper.TaskPane.OnSizeChanged += () =>
+                    taskPaneWrapper.TaskPane.OnSizeChanged += () =>
                     {
-                        onSizeChange.OnNext(taskPaneWapper);
+                        onSizeChange.OnNext(taskPaneWrapper);
                     };
                 }
             };
 
             // initialize taskpane sizechanged subscription only if visible, since hidden taskpanes don't
             // actively measure their size
-            if (taskPaneWapper.Visible)
+            if (taskPaneWrapper.Visible)
             {
                 initTaskpaneSubscription();
             }
 
-            taskPaneWapper.VisibilityChanged += (s, e) =>
+            taskPaneWrapper.VisibilityChanged += (s, e) =>
             {
                 // If visiblitiy changes, make sure we set initialize the taskpanes size changed subscription
                 if (e == true)
@@ -442,7 +442,7 @@ namespace GarnoRix.OfficeAddin
                 
                 // The null-conditional covers a wrapper whose content has already gone away when
                 // the event fires.
-                taskPaneWapper.TaskPane?.OnVisibilityChanged(e);
+                taskPaneWrapper.TaskPane?.OnVisibilityChanged(e);
                 // Office caches button states, so the ribbon is invalidated to make the toggle
                 // button show the new visibility.
                 ribbonInvalidation.OnNext(Unit.Default);
@@ -450,9 +450,9 @@ namespace GarnoRix.OfficeAddin
 
             // Subscribers run at once on this thread (Scheduler.Immediate). A pane can therefore
             // already be visible by the time this method returns.
-            taskPaneCreated.OnNext(taskPaneWapper);
+            taskPaneCreated.OnNext(taskPaneWrapper);
 
-            return taskPaneWapper;
+            return taskPaneWrapper;
         }
 
         #endregion

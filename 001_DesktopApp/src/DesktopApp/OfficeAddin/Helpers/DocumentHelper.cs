@@ -30,9 +30,9 @@ namespace DesktopApp.OfficeAddin.Helpers
         /// </summary>
         public static int? FindReplyEmailDivisionLine(Paragraphs ps, DocumentEndSearchType documentEndSearchType)
         {
-            int? emailReplyDivisonIndex = null;
+            int? emailReplyDivisionIndex = null;
 
-            if (documentEndSearchType == DocumentEndSearchType.None) return emailReplyDivisonIndex;
+            if (documentEndSearchType == DocumentEndSearchType.None) return emailReplyDivisionIndex;
 
             try
             {
@@ -45,25 +45,25 @@ namespace DesktopApp.OfficeAddin.Helpers
                         switch (documentEndSearchType)
                         {
                             case DocumentEndSearchType.Regex:
-                                emailReplyDivisonIndex = FindReplyEmailDivisionLineRegex(r);
+                                emailReplyDivisionIndex = FindReplyEmailDivisionLineRegex(r);
                                 break;
                             case DocumentEndSearchType.HTMLDivider:
-                                emailReplyDivisonIndex = FindReplyEmailDivisionLineHTML(r);
+                                emailReplyDivisionIndex = FindReplyEmailDivisionLineHTML(r);
                                 break;
                             // The All value, and any other value, tries the HTML division first
                             // and falls back to the divider text pattern.
                             default:
                                 //Test HTML first, if not test Regex
-                                var emailReplyDivisonIndexTmp = emailReplyDivisonIndex = FindReplyEmailDivisionLineHTML(r);
-                                emailReplyDivisonIndex = emailReplyDivisonIndexTmp.HasValue ? emailReplyDivisonIndexTmp : FindReplyEmailDivisionLineRegex(r);
+                                var emailReplyDivisionIndexTmp = emailReplyDivisionIndex = FindReplyEmailDivisionLineHTML(r);
+                                emailReplyDivisionIndex = emailReplyDivisionIndexTmp.HasValue ? emailReplyDivisionIndexTmp : FindReplyEmailDivisionLineRegex(r);
                                 break;
                         }
 
-                        if (emailReplyDivisonIndex.HasValue)
+                        if (emailReplyDivisionIndex.HasValue)
                         {
                             // Stops at the first match, so only text above the earliest divider
                             // counts as new text.
-                            return emailReplyDivisonIndex;
+                            return emailReplyDivisionIndex;
                         }
                     }
             }
