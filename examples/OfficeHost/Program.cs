@@ -56,7 +56,7 @@ namespace OfficeHost
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
             var complete = Path.Combine(root, "002_DesktopApp", "bin", "Debug");
-            return File.Exists(Path.Combine(complete, "GarnoRix.Addin.dll")) ? complete : Path.Combine(root, "001_DesktopApp", "bin", "Debug");
+            return File.Exists(Path.Combine(complete, "GarnoRix.Addin.dll")) ? complete : Path.Combine(root, "GarnoRix.Addin", "bin", "Debug");
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 // STAND-IN, NOT THE REAL LIBRARY.
 //
 // This assembly takes the place of NetOffice and of the Office programs behind it, which are not on
-// these machines. It holds only the NetOffice types and members the add-in (001) and its task-pane
+// these machines. It holds only the NetOffice types and members the add-in (GarnoRix.Addin) and its task-pane
 // control (002) call, written from those callers, and an in-memory Office that does the host's work:
 //
 //   NetOffice.Host.*   the host: Word documents as text with ranges that follow edits, sentences,
