@@ -15,9 +15,9 @@ namespace DesktopApp.OfficeAddin
         /// Supplies the document, host events, application info and window a pane needs before it
         /// shows anything.
         /// </summary>
-        void InitContent(HostApplicationEvents hostApplicationEvents, OfficeDocument doc, IOfficeApplicationInfo officeAppInfo, IOfficeWindow ow);
+        void InitContent(HostApplicationEvents hostApplicationEvents, OfficeDocument doc, IOfficeApplicationInfo officeAppInfo, IOfficeWindow officeWindow);
 
-        void OnVisibilityChanged(bool b);
+        void OnVisibilityChanged(bool visible);
 
         event Action OnSizeChanged;
     }

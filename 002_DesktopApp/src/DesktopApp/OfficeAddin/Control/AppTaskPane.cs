@@ -83,12 +83,12 @@ namespace DesktopApp.OfficeAddin.Control
             }
         }
 
-        public void OnVisibilityChanged(bool b)
+        public void OnVisibilityChanged(bool visible)
         {
-            ActivateContent(b);
+            ActivateContent(visible);
             // Reading Value creates the view if it does not exist yet, so InitContent must have
             // run before any visibility change or command.
-            contentApp.Value?.OnVisibilityChanged(b);
+            contentApp.Value?.OnVisibilityChanged(visible);
         }
 
         Lazy<Container> contentApp;
@@ -130,7 +130,7 @@ namespace DesktopApp.OfficeAddin.Control
 
         protected override void OnResize(EventArgs e)
         {
-            var t = this.Handle;
+            _ = Handle;
             // The host is resized after the current resize message has been handled; reading
             // Handle first makes sure a window handle exists, since BeginInvoke needs one.
             BeginInvoke(new MethodInvoker(ChangeHostSize));
@@ -139,10 +139,9 @@ namespace DesktopApp.OfficeAddin.Control
 
         void ChangeHostSize()
         {
-            var t = this.Handle;
+            _ = Handle;
             if (host is null)
             {
-                var t2 = this.Handle;
                 return;
             }
             // Drawing is held back while the host is resized so the pane does not repaint at each

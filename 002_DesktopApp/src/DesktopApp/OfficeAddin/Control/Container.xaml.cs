@@ -31,6 +31,7 @@ using System.Windows;
 using System.Windows.Controls;
 using WebView2Host;
 using WebView2Host.NativeBridge;
+using Shared.Common.Consts;
 using Shared.Common.Services;
 using static DesktopApp.Common.Consts;
 using WordApi = NetOffice.WordApi;
@@ -203,12 +204,11 @@ namespace DesktopApp.OfficeAddin.Control
 
         private void ListenBroadCastMessages()
         {
-            var messageName = "GingerGlobalMessage";
             _wmListener = new WindowsMessageListenerService();
-            _wmListener.RegisterMessage(messageName);
+            _wmListener.RegisterMessage(MessageConsts.GlobalMessageName);
             _wmListener.Message += (s, e) =>
             {
-                if (e.Name != messageName) return;
+                if (e.Name != MessageConsts.GlobalMessageName) return;
 
                 if (e.SenderId != 0 && e.SenderId == WMSenderId) return;
 
@@ -303,12 +303,12 @@ namespace DesktopApp.OfficeAddin.Control
                 });
         }
 
-        public void OnVisibilityChanged(bool b)
+        public void OnVisibilityChanged(bool visible)
         {
             if (contentReadyEvent == null) return;
             Task.Factory.StartNew(()=> {
                 contentReadyEvent?.WaitOne(contentReadyWaitMs);
-                this.Dispatcher.Invoke(async () => await VelderixVisibilityChanged(b));
+                this.Dispatcher.Invoke(async () => await VelderixVisibilityChanged(visible));
             });
         }
 
@@ -448,7 +448,7 @@ namespace DesktopApp.OfficeAddin.Control
         }
 
         private long WMSenderId => WMSender.GetSenderId(this);
-        private void envokeSkipSelection()
+        private void InvokeSkipSelection()
         {
             try
             {
@@ -517,9 +517,9 @@ namespace DesktopApp.OfficeAddin.Control
         private bool IsText(string s)
         {
             if (string.IsNullOrEmpty(s)) return false;
-            string _s = string.Empty;
-            if ((_s = s.Trim(trimCharsAndPunctuation)).Length < 2) return false;
-            if (!Regex.Match(_s, @"[^\d\W]{2}").Success) return false;
+            string trimmed = string.Empty;
+            if ((trimmed = s.Trim(trimCharsAndPunctuation)).Length < 2) return false;
+            if (!Regex.Match(trimmed, @"[^\d\W]{2}").Success) return false;
             return true;
         }
 
@@ -663,19 +663,19 @@ namespace DesktopApp.OfficeAddin.Control
                     Range lastAddedSentence = null;
                     for (int i = 0; i < list.Count; i++)
                     {
-                        var sentece = list[i];
-                        if (lastAddedSentence != null && lastAddedSentence.InRange(sentece)) continue;
-                        if (!IsText(sentece.Text)) continue;
-                        if (IsInSkipRange(sentece)) continue;
-                        if (sentece.End > EOF)
+                        var sentence = list[i];
+                        if (lastAddedSentence != null && lastAddedSentence.InRange(sentence)) continue;
+                        if (!IsText(sentence.Text)) continue;
+                        if (IsInSkipRange(sentence)) continue;
+                        if (sentence.End > EOF)
                         {
                             skip = true;
                             break;
                         }
 
-                        var xr = new XRange(sentece);
+                        var xr = new XRange(sentence);
                         RangesList.Add(xr);
-                        lastAddedSentence = sentece;
+                        lastAddedSentence = sentence;
                     }
                 }
             }
@@ -805,7 +805,7 @@ namespace DesktopApp.OfficeAddin.Control
 
         private void SetSelection(XRange range)
         {
-            envokeSkipSelection();
+            InvokeSkipSelection();
 
             onSelectionChangedEventEnabled.OnNext(false);
             range.GetRangeTextOnly.Select();
@@ -851,7 +851,7 @@ namespace DesktopApp.OfficeAddin.Control
                         var selectedShape = sel.Shape;
                         if (selectedShape != null)
                         {
-                            envokeSkipSelection();
+                            InvokeSkipSelection();
                             selectedShape.Select();
                             return GetSelection();
                         }
@@ -1064,10 +1064,10 @@ namespace DesktopApp.OfficeAddin.Control
         {
             try
             {
-                bool ver = RegistryHelper.isDarkTheme();
+                bool isDarkMode = RegistryHelper.isDarkTheme();
 
                 if (!string.IsNullOrEmpty(onSuccess))
-                    await _webViewHost.InvokeScriptAsync(onSuccess, new []{ ver?"dark":"light" });
+                    await _webViewHost.InvokeScriptAsync(onSuccess, new []{ isDarkMode?"dark":"light" });
             }
             catch (Exception ex)
             {
@@ -1160,18 +1160,18 @@ namespace DesktopApp.OfficeAddin.Control
 
         public void Command(Addin.AddInRibbonCommands command)
         {
-            int argument = 0;
+            int argument = (int)NativeStartMode.Init;
             switch (command)
             {
                 case Addin.AddInRibbonCommands.Correct:
-                    argument = 1;
+                    argument = (int)NativeStartMode.StartSpellchecking;
                     break;
                 case Addin.AddInRibbonCommands.Rephrase:
-                    argument = 2;
+                    argument = (int)NativeStartMode.Rephrase;
                     break;
                 case Addin.AddInRibbonCommands.Listen:
-                    bool isWord = (GetSelection()?.Length > 0);
-                    argument = isWord ? 4 : 3;
+                    bool hasSelection = (GetSelection()?.Length > 0);
+                    argument = (int)(hasSelection ? NativeStartMode.SpeakSelection : NativeStartMode.SpeakDocument);
                     break;
             }
 
@@ -1631,21 +1631,21 @@ namespace DesktopApp.OfficeAddin.Control
         private async Task NativeRegister(AuthPayload p)
         {
             string url;
-            switch (p.loginType)
+            switch ((NativeLoginType)p.loginType)
             {
-                case 1:
+                case NativeLoginType.Login:
                     url = Consts.AuthLoginUrlTemplate;
                     break;
-                case 2:
+                case NativeLoginType.Facebook:
                     url = Consts.AuthFaceBookUrlTemplate;
                     break;
-                case 3:
+                case NativeLoginType.Google:
                     url = Consts.AuthGoogleUrlTemplate;
                     break;
-                case 4:
+                case NativeLoginType.Register:
                     url = Consts.AuthRegisterUrlTemplate;
                     break;
-                case 5:
+                case NativeLoginType.Apple:
                     url = Consts.AuthAppleUrlTemplate;
                     break;
                 default:
@@ -1777,17 +1777,17 @@ namespace DesktopApp.OfficeAddin.Control
                         }
                     }
 
-                    foreach (var (hlTextToDisplay, hlScopeText) in comments)
+                    foreach (var (commentText, commentScopeText) in comments)
                     {
                         Range l = ra.Duplicate;
 
-                        if (FixRangeByTextFind(l, hlScopeText) || IsFirstDiffWordInSearchText(l, hlScopeText))
+                        if (FixRangeByTextFind(l, commentScopeText) || IsFirstDiffWordInSearchText(l, commentScopeText))
                         {
-                            ra.Comments.Add(l, hlTextToDisplay);
+                            ra.Comments.Add(l, commentText);
                         }
                         else
                         {
-                            ra.Comments.Add(ra, hlTextToDisplay);
+                            ra.Comments.Add(ra, commentText);
                         }
                     }
                 }
@@ -1858,14 +1858,14 @@ namespace DesktopApp.OfficeAddin.Control
 
                 if (!isMultipleReplacement)
                 {
-                    envokeSkipSelection();
+                    InvokeSkipSelection();
                 }
                 gingerRange.ApplyChanges();
                 if (o.highlight)
                 {
                     if (!isMultipleReplacement)
                     {
-                        envokeSkipSelection();
+                        InvokeSkipSelection();
                     }
                     gingerRange.GetRangeTextOnly.Select();
                 }

@@ -262,7 +262,7 @@ namespace GarnoRix.OfficeAddin.Control
                         }
                     }
                 }
-                else if (e.MessageId == (int)Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.NotifyLogjout)
+                else if (e.MessageId == (int)Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.NotifyLogout)
                 {
                     GingerNotifyLogout();
                 }
@@ -625,7 +625,7 @@ namespace GarnoRix.OfficeAddin.Control
         {
             try
             {
-                WMSender.SendMessage(WMSenderId, Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.NotifyLogjout);
+                WMSender.SendMessage(WMSenderId, Consts.GLOBAL_NOTIFY_MESSAGE_TYPES.NotifyLogout);
             }
             catch (Exception ex)
             {
@@ -1195,7 +1195,7 @@ namespace GarnoRix.OfficeAddin.Control
                 {
                     int? eof = GetEOF();
                     {
-                        bool isLastItemReaded = false;
+                        bool isLastItemRead = false;
 
                         skipRanges.Clear();
                         foreach (TableOfContents toc in doc.TablesOfContents)
@@ -1203,10 +1203,10 @@ namespace GarnoRix.OfficeAddin.Control
                             skipRanges.Add(new XRange(toc.Range));
                         }
 
-                        var paragraphes = mode == Modes.Selection ? selection.Range.Paragraphs.ToList() : doc.Paragraphs.ToList();
-                        for (int i = 0; i < paragraphes.Count && !isLastItemReaded; i++)
+                        var paragraphs = mode == Modes.Selection ? selection.Range.Paragraphs.ToList() : doc.Paragraphs.ToList();
+                        for (int i = 0; i < paragraphs.Count && !isLastItemRead; i++)
                         {
-                            var paragraph = paragraphes[i];
+                            var paragraph = paragraphs[i];
                             var pr = paragraph.Range;
                             if (string.IsNullOrEmpty(pr.Text?.Trim(trimCharsAndPunctuation)))
                             {
@@ -1250,7 +1250,7 @@ namespace GarnoRix.OfficeAddin.Control
                                     {
                                         if (r.End > eof)
                                         {
-                                            isLastItemReaded = true;
+                                            isLastItemRead = true;
                                             break;
                                         }
                                         XRange range = new XRange(r);
