@@ -55,7 +55,7 @@ namespace OfficeHost
         private static string DefaultAddinFolder()
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-            var complete = Path.Combine(root, "002_DesktopApp", "bin", "Debug");
+            var complete = Path.Combine(root, "GarnoRix.Addin.Control", "bin", "Debug");
             return File.Exists(Path.Combine(complete, "GarnoRix.Addin.dll")) ? complete : Path.Combine(root, "GarnoRix.Addin", "bin", "Debug");
         }
 
@@ -189,7 +189,7 @@ namespace OfficeHost
                 Say("  pane content not created: " + failure.GetType().Name + ": " + failure.Message);
                 if (Type.GetType("Mono.Runtime") != null && !(failure is COMException))
                 {
-                    Say("    (the pane's control, 002 AppTaskPane, hosts WPF through ElementHost; Mono has no WPF, so this step fails here)");
+                    Say("    (the pane's control, GarnoRix.Addin.Control's AppTaskPane, hosts WPF through ElementHost; Mono has no WPF, so this step fails here)");
                 }
             }
             factory.Failures.Clear();

@@ -2,7 +2,7 @@
 //
 // This assembly takes the place of NetOffice and of the Office programs behind it, which are not on
 // these machines. It holds only the NetOffice types and members the add-in (GarnoRix.Addin) and its task-pane
-// control (002) call, written from those callers, and an in-memory Office that does the host's work:
+// control (GarnoRix.Addin.Control) call, written from those callers, and an in-memory Office that does the host's work:
 //
 //   NetOffice.Host.*   the host: Word documents as text with ranges that follow edits, sentences,
 //                      paragraphs, Find, hyperlinks, comments, selection and window events; Outlook
