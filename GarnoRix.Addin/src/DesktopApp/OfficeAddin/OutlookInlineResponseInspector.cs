@@ -172,7 +172,7 @@ namespace DesktopApp.OfficeAddin {
 
             // The Word application is reached through the editor document. It stays null when
             // there is no editor, and everything that uses word checks for that.
-            word = wd != null ? ((NetOffice.WordApi._Document)wd).Application : null;
+            word = wd != null ? wd.Application : null;
 
             if (word != null) {
                 word.WindowSelectionChangeEvent += word_WindowSelectionChangeEvent;
@@ -244,14 +244,14 @@ namespace DesktopApp.OfficeAddin {
         }
 
         /// <summary>
-        /// Autosave and Write both go to the before-save handler. The rtfChanged output is
+        /// Autosave and Write both go to the before-save handler. The saveAsUI output is
         /// discarded.
         /// </summary>
         private void mailItem_BeforeAutoSaveEvent(ref bool cancel) {
             if (Document != null) {
                 var doc = this.Document.AsWordDocument;
-                var rtfChanged = false;
-                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref rtfChanged, ref cancel);
+                var saveAsUI = false;
+                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref saveAsUI, ref cancel);
             }
         }
 
@@ -277,8 +277,8 @@ namespace DesktopApp.OfficeAddin {
         private void mailItem_WriteEvent(ref bool cancel) {
             if (Document != null) {
                 var doc = this.Document.AsWordDocument;
-                var rtfChanged = false;
-                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref rtfChanged, ref cancel);
+                var saveAsUI = false;
+                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref saveAsUI, ref cancel);
             }
         }
 

@@ -106,7 +106,7 @@ namespace DesktopApp.OfficeAddin {
             addToCache(this);
 
             // No Word editor, no Word application and no Word events.
-            word = ((NetOffice.WordApi._Document)Document.AsWordDocument)?.Application;
+            word = Document.AsWordDocument?.Application;
             if (word != null) {
                 word.WindowSelectionChangeEvent += word_WindowSelectionChangeEvent;
                 word.WindowBeforeRightClickEvent += word_WindowBeforeRightClickEvent;
@@ -158,8 +158,8 @@ namespace DesktopApp.OfficeAddin {
         private void mailItem_BeforeAutoSaveEvent(ref bool Cancel) {
             var doc = Document.AsWordDocument;
             if (doc != null) {
-                var rtfChanged = false;
-                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref rtfChanged, ref Cancel);
+                var saveAsUI = false;
+                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref saveAsUI, ref Cancel);
             }
         }
 
@@ -182,8 +182,8 @@ namespace DesktopApp.OfficeAddin {
         private void mailItem_WriteEvent(ref bool cancel) {
             var doc = Document.AsWordDocument;
             if (doc != null) {
-                var rtfChanged = false;
-                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref rtfChanged, ref cancel);
+                var saveAsUI = false;
+                documentEventsHandlerProcessor.WordDocumentBeforeSave(doc, ref saveAsUI, ref cancel);
             }
         }
 
